@@ -1,0 +1,10 @@
+namespace EvdaNix.Api.Application.Abstractions.Persistence;
+
+
+
+
+
+public sealed record CharacterHonorRecord(
+    long CurrentHonorAtLevel,
+    int HonorLevel,
+    int PrestigeLevel);

@@ -1,0 +1,16 @@
+/*
+ * Numbering starts at 1, so default(ExpansionKind), which is zero, names no expansion.
+ */
+namespace EvdaNix.Api.Application.Constants;
+
+/// <summary>
+/// Expansion selector shared by the web app and the API.
+/// </summary>
+public enum ExpansionKind
+{
+    TBC = 1,
+    WOTLK = 2,
+    CATA = 3,
+    MOP = 4,
+    LEGION = 5
+}
