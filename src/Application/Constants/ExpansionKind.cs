@@ -12,5 +12,14 @@ public enum ExpansionKind
     WOTLK = 2,
     CATA = 3,
     MOP = 4,
-    LEGION = 5
+    LEGION = 5,
+
+    /// <summary>
+    /// The names the static reference tables use for the expansion a class or race arrived in.
+    /// </summary>
+    Era = TBC,
+    WotLK = WOTLK,
+    Cataclysm = CATA,
+    MoP = MOP,
+    MoP500 = LEGION
 }

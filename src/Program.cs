@@ -1,0 +1,41 @@
+/*
+ * The start: binds the settings, registers every service, repository and gateway, and runs the
+ * web API.
+ */
+using EvdaNix.Api.Application.Abstractions.Persistence;
+using EvdaNix.Api.Application.Abstractions.Services;
+using EvdaNix.Api.Application.Configuration;
+using EvdaNix.Api.Infrastructure.Game;
+using EvdaNix.Api.Infrastructure.Persistence;
+using EvdaNix.Api.Infrastructure.Services;
+using EvdaNix.Api.Presentation.Filters;
+using EvdaNix.Api.Presentation.Security;
+
+var builder = WebApplication.CreateBuilder(args);
+var services = builder.Services;
+
+services.Configure<EvdaNixOptions>(builder.Configuration.GetSection(EvdaNixOptions.SectionName));
+var security = builder.Configuration.GetSection("Security").Get<SecurityOptions>() ?? new SecurityOptions();
+SecurityConfiguration.Apply(services, security, builder.Environment.IsDevelopment());
+
+services.AddControllers(o => o.Filters.Add<ApiExceptionFilter>());
+services.AddAuthentication();
+services.AddAuthorization();
+services.AddHttpClient("worldserver");
+
+services.AddSingleton<IExpansionConnectionFactory, ExpansionConnectionFactory>();
+services.AddSingleton<IGameCommandService, SoapGameCommandService>();
+services.AddScoped<IRealmRepository, DapperRealmRepository>();
+services.AddScoped<IRealmService, RealmService>();
+
+var app = builder.Build();
+
+app.UseCors(SecurityConfiguration.CorsPolicy);
+app.UseAuthentication();
+app.UseAuthorization();
+app.UseRateLimiter();
+app.MapControllers();
+
+app.Run();
+
+public partial class Program;

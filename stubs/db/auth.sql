@@ -1,0 +1,34 @@
+-- Stand-in for the game server's auth database: only the tables and columns that the API's SQL
+-- reads and writes, in the server's own names. Loaded by stubs/db/start.sh.
+
+CREATE TABLE IF NOT EXISTS `realmlist` (
+  `id`                         INT UNSIGNED NOT NULL AUTO_INCREMENT,
+  `name`                       VARCHAR(32)  NOT NULL DEFAULT '',
+  `project_shortname`          VARCHAR(32)  NOT NULL DEFAULT '',
+  `address`                    VARCHAR(255) NOT NULL DEFAULT '127.0.0.1',
+  `port`                       SMALLINT UNSIGNED NOT NULL DEFAULT 8085,
+  `gamePort`                   SMALLINT UNSIGNED NOT NULL DEFAULT 0,
+  `gamebuild`                  INT UNSIGNED NOT NULL DEFAULT 0,
+  `gamebuild_min`              INT UNSIGNED NOT NULL DEFAULT 0,
+  `gamebuild_max`              INT UNSIGNED NOT NULL DEFAULT 0,
+  `icon`                       TINYINT UNSIGNED NOT NULL DEFAULT 0,
+  `flag`                       TINYINT UNSIGNED NOT NULL DEFAULT 2,
+  `realmflags`                 TINYINT UNSIGNED NOT NULL DEFAULT 0,
+  `timezone`                   TINYINT UNSIGNED NOT NULL DEFAULT 0,
+  `allowedSecurityLevel`       TINYINT UNSIGNED NOT NULL DEFAULT 0,
+  `population`                 FLOAT NOT NULL DEFAULT 0,
+  `project_enabled`            TINYINT UNSIGNED NOT NULL DEFAULT 1,
+  `project_hidden`             TINYINT UNSIGNED NOT NULL DEFAULT 0,
+  `project_rates_min`          INT UNSIGNED NOT NULL DEFAULT 1,
+  `project_rates_max`          INT UNSIGNED NOT NULL DEFAULT 1,
+  `project_chat_enabled`       TINYINT UNSIGNED NOT NULL DEFAULT 0,
+  `project_statistics_enabled` TINYINT UNSIGNED NOT NULL DEFAULT 0,
+  PRIMARY KEY (`id`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
+
+CREATE TABLE IF NOT EXISTS `realmcharacters` (
+  `realmid`  INT UNSIGNED NOT NULL,
+  `acctid`   INT UNSIGNED NOT NULL,
+  `numchars` TINYINT UNSIGNED NOT NULL DEFAULT 0,
+  PRIMARY KEY (`realmid`, `acctid`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;

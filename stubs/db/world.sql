@@ -1,0 +1,3 @@
+-- Stand-in for the game server's world database, one superset layout loaded into every
+-- expansion's world database: the tables and columns that the API's SQL reads.
+-- Loaded by stubs/db/start.sh.

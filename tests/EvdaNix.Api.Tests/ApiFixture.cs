@@ -1,0 +1,134 @@
+/*
+ * Runs the program in-process through its real HTTP pipeline against MariaDB on 127.0.0.1: makes
+ * fresh evdanix_test_* databases from the stand-in layouts under stubs/db, starts the SOAP
+ * stand-in on a free port, and points the settings at both.
+ */
+using System.Diagnostics;
+using System.Net;
+using System.Net.Http.Json;
+using System.Net.Sockets;
+using System.Text.Json;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Mvc.Testing;
+using MySqlConnector;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace EvdaNix.Api.Tests;
+
+[CollectionDefinition("api")]
+public sealed class ApiCollection : ICollectionFixture<ApiFixture>;
+
+public sealed class ApiFixture : WebApplicationFactory<Program>
+{
+    public static readonly string[] Slugs = ["tbc", "wotlk", "cata", "mop", "legion"];
+    private static readonly string[] Kinds = ["TBC", "WOTLK", "CATA", "MOP", "LEGION"];
+    private const string DbServer = "Server=127.0.0.1;Port=3306;User ID=evdanix;Password=evdanix;";
+
+    public static string Root { get; } = FindRoot();
+    public string SoapLog { get; } = Path.Combine(Path.GetTempPath(), $"evdanix-soap-{Guid.NewGuid():N}.log");
+    public Dictionary<string, string?> Settings { get; } = new();
+    private readonly Process _soap;
+
+    public ApiFixture()
+    {
+        CreateDatabase("auth", "auth.sql");
+        foreach (var slug in Slugs)
+        {
+            CreateDatabase($"{slug}_characters", "characters.sql");
+            CreateDatabase($"{slug}_world", "world.sql");
+        }
+
+        var soapPort = FreePort();
+        _soap = Process.Start(new ProcessStartInfo("python3",
+            $"{Path.Combine(Root, "stubs/soap/soap_server.py")} --port {soapPort} --log {SoapLog} --fail Nobody"))!;
+        WaitForPort(soapPort);
+
+        for (var i = 0; i < Slugs.Length; i++)
+        {
+            var slug = Slugs[i];
+            var kind = Kinds[i];
+            Settings[$"EvdaNix:Connections:{kind}:Auth"] = Connection("auth");
+            Settings[$"EvdaNix:Connections:{kind}:Characters"] = Connection($"{slug}_characters");
+            Settings[$"EvdaNix:Connections:{kind}:World"] = Connection($"{slug}_world");
+            Settings[$"EvdaNix:Expansions:{kind}:Soap:Url"] = $"http://127.0.0.1:{soapPort}/{slug}";
+        }
+        Settings["Security:EnableRateLimiting"] = "false";
+    }
+
+    protected override void ConfigureWebHost(IWebHostBuilder builder)
+    {
+        builder.UseEnvironment("Development");
+        foreach (var (key, value) in Settings) builder.UseSetting(key, value);
+    }
+
+    /// <summary>Sends a request and returns the status with the parsed JSON body.</summary>
+    public async Task<(HttpStatusCode Status, JsonElement Body)> SendAsync(
+        HttpMethod method, string url, object? body = null, string? token = null)
+    {
+        using var request = new HttpRequestMessage(method, url);
+        if (body is not null) request.Content = JsonContent.Create(body);
+        if (token is not null) request.Headers.Authorization = new("Bearer", token);
+        using var response = await CreateClient().SendAsync(request);
+        var text = await response.Content.ReadAsStringAsync();
+        return (response.StatusCode, text.Length == 0 ? default : JsonDocument.Parse(text).RootElement.Clone());
+    }
+
+    public Task<(HttpStatusCode Status, JsonElement Body)> GetAsync(string url, string? token = null)
+        => SendAsync(HttpMethod.Get, url, null, token);
+
+    public static string Connection(string db) => $"{DbServer}Database=evdanix_test_{db};";
+
+    /// <summary>Runs SQL against one of the test databases (auth, wotlk_characters, ...).</summary>
+    public static async Task<int> SqlAsync(string db, string sql, object? args = null)
+    {
+        await using var conn = new MySqlConnection(Connection(db));
+        await conn.OpenAsync();
+        return await Dapper.SqlMapper.ExecuteAsync(conn, sql, args);
+    }
+
+    private static void CreateDatabase(string db, string layout)
+    {
+        using (var conn = new MySqlConnection(DbServer))
+        {
+            conn.Open();
+            using var cmd = new MySqlCommand($"DROP DATABASE IF EXISTS `evdanix_test_{db}`; CREATE DATABASE `evdanix_test_{db}`;", conn);
+            cmd.ExecuteNonQuery();
+        }
+        using var dbConn = new MySqlConnection(Connection(db));
+        dbConn.Open();
+        using var load = new MySqlCommand(File.ReadAllText(Path.Combine(Root, "stubs/db", layout)), dbConn);
+        load.ExecuteNonQuery();
+    }
+
+    private static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+
+    private static void WaitForPort(int port)
+    {
+        for (var i = 0; i < 100; i++)
+        {
+            try { using var c = new TcpClient("127.0.0.1", port); return; }
+            catch (SocketException) { Thread.Sleep(100); }
+        }
+    }
+
+    private static string FindRoot()
+    {
+        var dir = AppContext.BaseDirectory;
+        while (!Directory.Exists(Path.Combine(dir, "stubs"))) dir = Path.GetDirectoryName(dir)!;
+        return dir;
+    }
+
+    protected override void Dispose(bool disposing)
+    {
+        if (!_soap.HasExited) _soap.Kill();
+        base.Dispose(disposing);
+    }
+}
