@@ -77,7 +77,10 @@ public sealed class ApiFixture : WebApplicationFactory<Program>
     public Task<(HttpStatusCode Status, JsonElement Body)> GetAsync(string url, string? token = null)
         => SendAsync(HttpMethod.Get, url, null, token);
 
-    public static string Connection(string db) => $"{DbServer}Database=evdanix_test_{db};";
+    /// <summary>The test databases' name prefix; EVDANIX_TEST_DB lets two checkouts test side by side.</summary>
+    private static readonly string Prefix = Environment.GetEnvironmentVariable("EVDANIX_TEST_DB") ?? "evdanix_test";
+
+    public static string Connection(string db) => $"{DbServer}Database={Prefix}_{db};";
 
     /// <summary>Runs SQL against one of the test databases (auth, wotlk_characters, ...).</summary>
     public static async Task<int> SqlAsync(string db, string sql, object? args = null)
@@ -92,7 +95,7 @@ public sealed class ApiFixture : WebApplicationFactory<Program>
         using (var conn = new MySqlConnection(DbServer))
         {
             conn.Open();
-            using var cmd = new MySqlCommand($"DROP DATABASE IF EXISTS `evdanix_test_{db}`; CREATE DATABASE `evdanix_test_{db}`;", conn);
+            using var cmd = new MySqlCommand($"DROP DATABASE IF EXISTS `{Prefix}_{db}`; CREATE DATABASE `{Prefix}_{db}`;", conn);
             cmd.ExecuteNonQuery();
         }
         using var dbConn = new MySqlConnection(Connection(db));
