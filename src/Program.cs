@@ -27,6 +27,9 @@ services.AddSingleton<IExpansionConnectionFactory, ExpansionConnectionFactory>()
 services.AddSingleton<IGameCommandService, SoapGameCommandService>();
 services.AddScoped<IRealmRepository, DapperRealmRepository>();
 services.AddScoped<IRealmService, RealmService>();
+services.AddScoped<ICharacterRepository, DapperCharacterRepository>();
+services.AddScoped<IItemTemplateRepository, DapperItemTemplateRepository>();
+services.AddScoped<ICharacterOwnershipValidator, DapperCharacterOwnershipValidator>();
 
 var app = builder.Build();
 

@@ -844,7 +844,7 @@ public sealed class DapperCharacterRepository : ICharacterRepository
         // reported as TalentId.
         return new CharacterTalentSet
         {
-            IdKind = s.TalentColumn == "spell" ? TalentIdKind.SpellId : TalentIdKind.TalentId,
+            IdKind = s.TalentColumn == "spell" ? TalentIdKind.SpellId : TalentIdKind.TalentDbcId,
             DerivedFromSpellbook = false,
             Entries = entries,
         };
@@ -1482,7 +1482,7 @@ public sealed class DapperCharacterRepository : ICharacterRepository
     }
 
     private static ArenaTeamRecord MapArenaTeam(IDictionary<string, object?> r) => new(
-        Id: DbRow.Int(r, "teamid"),
+        TeamId: DbRow.Int(r, "teamid"),
         Name: DbRow.Str(r, "team_name"),
         CaptainGuid: DbRow.ULong(r, "captainguid"),
         Type: DbRow.Int(r, "team_type"),

@@ -408,7 +408,7 @@ public sealed class ArmoryService : IArmoryService
     {
         if (set.Entries.Count == 0) return Array.Empty<ArmoryTalentDto>();
 
-        if (set.IdKind == TalentIdKind.Talent)
+        if (set.IdKind == TalentIdKind.TalentDbcId)
         {
             var direct = new List<ArmoryTalentDto>(set.Entries.Count);
             foreach (var e in set.Entries)

@@ -409,8 +409,8 @@ public sealed class ArmoryArtifactDto
 }
 
 /// <summary>
-/// The full PvP section repeats the kill and point counters of ArmoryPvpBriefDto without the daily
-/// honor members, and adds arena teams and PvP talents.
+/// The full PvP section repeats the kill, point and honor counters of ArmoryPvpBriefDto, and adds
+/// arena teams and PvP talents.
 /// </summary>
 public sealed class ArmoryPvpDto
 {
@@ -421,6 +421,8 @@ public sealed class ArmoryPvpDto
     public int YesterdayKills { get; init; }
     public int? ArenaPoints { get; init; }
     public int? HonorPoints { get; init; }
+    public int? TodayHonorPoints { get; init; }
+    public int? YesterdayHonorPoints { get; init; }
     public int? HonorLevel { get; init; }
     public int? PrestigeLevel { get; init; }
     public long? HonorAtLevel { get; init; }

@@ -12,6 +12,17 @@ public sealed class RankingMetricsDto
     public required IReadOnlyList<RankingMetricDto> Metrics { get; init; }
 }
 
+/// <summary>One metric, and why it is unavailable on the expansion when it is.</summary>
+public sealed class RankingMetricDto
+{
+    public required string Key { get; init; }
+    public required string Name { get; init; }
+    public required string Scope { get; init; }
+    public string ValueLabel { get; init; } = string.Empty;
+    public bool Available { get; init; }
+    public string Unavailable { get; init; } = string.Empty;
+}
+
 /// <summary>One row of a character ranking, tagged with its rank.</summary>
 public sealed class RankingCharacterEntryDto
 {
