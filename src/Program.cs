@@ -2,14 +2,18 @@
  * The start: binds the settings, registers every service, repository and gateway, and runs the
  * web API.
  */
+using EvdaNix.Api.Application.Abstractions.Auth;
 using EvdaNix.Api.Application.Abstractions.Persistence;
 using EvdaNix.Api.Application.Abstractions.Services;
 using EvdaNix.Api.Application.Configuration;
+using EvdaNix.Api.Infrastructure.Auth;
 using EvdaNix.Api.Infrastructure.Game;
 using EvdaNix.Api.Infrastructure.Persistence;
 using EvdaNix.Api.Infrastructure.Services;
 using EvdaNix.Api.Presentation.Filters;
 using EvdaNix.Api.Presentation.Security;
+using Microsoft.AspNetCore.Authentication.JwtBearer;
+using Microsoft.IdentityModel.Tokens;
 
 var builder = WebApplication.CreateBuilder(args);
 var services = builder.Services;
@@ -19,7 +23,16 @@ var security = builder.Configuration.GetSection("Security").Get<SecurityOptions>
 SecurityConfiguration.Apply(services, security, builder.Environment.IsDevelopment());
 
 services.AddControllers(o => o.Filters.Add<ApiExceptionFilter>());
-services.AddAuthentication();
+var authSection = builder.Configuration.GetSection(AuthOptions.SectionName);
+services.Configure<AuthOptions>(authSection);
+var auth = authSection.Get<AuthOptions>() ?? new AuthOptions();
+services.AddAuthentication(JwtBearerDefaults.AuthenticationScheme).AddJwtBearer(o =>
+    o.TokenValidationParameters = new TokenValidationParameters
+    {
+        ValidIssuer = auth.Issuer,
+        ValidAudience = auth.Audience,
+        IssuerSigningKey = AuthService.SigningKey(auth),
+    });
 services.AddAuthorization();
 services.AddHttpClient("worldserver");
 
@@ -27,6 +40,10 @@ services.AddSingleton<IExpansionConnectionFactory, ExpansionConnectionFactory>()
 services.AddSingleton<IGameCommandService, SoapGameCommandService>();
 services.AddScoped<IRealmRepository, DapperRealmRepository>();
 services.AddScoped<IRealmService, RealmService>();
+services.AddSingleton<IRefreshTokenStore, InMemoryRefreshTokenStore>();
+services.AddSingleton<IPasswordVerifier, PasswordVerifier>();
+services.AddScoped<IAccountRepository, DapperAccountRepository>();
+services.AddScoped<IAuthService, AuthService>();
 
 var app = builder.Build();
 

@@ -77,6 +77,21 @@ public sealed class ApiFixture : WebApplicationFactory<Program>
     public Task<(HttpStatusCode Status, JsonElement Body)> GetAsync(string url, string? token = null)
         => SendAsync(HttpMethod.Get, url, null, token);
 
+    /// <summary>
+    /// Registers the account (or logs in to it when it exists) with email {username}@example.org
+    /// and returns its bearer token and id.
+    /// </summary>
+    public async Task<(string Token, int AccountId)> SignInAsync(string username, string password = "secret")
+    {
+        var (status, body) = await SendAsync(HttpMethod.Post, "/api/auth/register",
+            new { username, email = $"{username}@example.org", password });
+        if (status == HttpStatusCode.Conflict)
+            (status, body) = await SendAsync(HttpMethod.Post, "/api/auth/login", new { username, password });
+        if (status != HttpStatusCode.OK) throw new InvalidOperationException($"Signing in as {username} answered {status}.");
+        var data = body.GetProperty("data");
+        return (data.GetProperty("accessToken").GetString()!, data.GetProperty("account").GetProperty("id").GetInt32());
+    }
+
     /// <summary>The test databases' name prefix; EVDANIX_TEST_DB lets two checkouts test side by side.</summary>
     private static readonly string Prefix = Environment.GetEnvironmentVariable("EVDANIX_TEST_DB") ?? "evdanix_test";
 

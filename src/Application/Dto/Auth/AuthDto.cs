@@ -18,3 +18,34 @@ public sealed class AuthResult
     public required DateTimeOffset RefreshTokenExpiresAt { get; init; }
     public required AccountMeDto Account { get; init; }
 }
+
+/// <summary>Login body: the account name, or the email of a battlenet account.</summary>
+public sealed class LoginRequest
+{
+    [Required]
+    public string Username { get; set; } = string.Empty;
+    [Required]
+    public string Password { get; set; } = string.Empty;
+}
+
+/// <summary>Registration body.</summary>
+public sealed class RegisterRequest
+{
+    [Required]
+    public string Username { get; set; } = string.Empty;
+    [Required]
+    public string Email { get; set; } = string.Empty;
+    [Required]
+    public string Password { get; set; } = string.Empty;
+}
+
+/// <summary>The signed-in account.</summary>
+public sealed class AccountMeDto
+{
+    public int Id { get; init; }
+    public string Username { get; init; } = string.Empty;
+    public string Email { get; init; } = string.Empty;
+    public int Expansion { get; init; }
+    public int? BattlenetAccountId { get; init; }
+    public DateTimeOffset? JoinDate { get; init; }
+}
