@@ -2,9 +2,11 @@
  * The start: binds the settings, registers every service, repository and gateway, and runs the
  * web API.
  */
+using EvdaNix.Api.Application.Abstractions.Dbc;
 using EvdaNix.Api.Application.Abstractions.Persistence;
 using EvdaNix.Api.Application.Abstractions.Services;
 using EvdaNix.Api.Application.Configuration;
+using EvdaNix.Api.Infrastructure.Dbc;
 using EvdaNix.Api.Infrastructure.Game;
 using EvdaNix.Api.Infrastructure.Persistence;
 using EvdaNix.Api.Infrastructure.Services;
@@ -27,6 +29,9 @@ services.AddSingleton<IExpansionConnectionFactory, ExpansionConnectionFactory>()
 services.AddSingleton<IGameCommandService, SoapGameCommandService>();
 services.AddScoped<IRealmRepository, DapperRealmRepository>();
 services.AddScoped<IRealmService, RealmService>();
+services.AddActiveExpansionDbcProviders(builder.Configuration);
+services.AddSingleton<IDbcProviderFactory, DbcProviderFactory>();
+services.AddScoped<ISystemHealthService, SystemHealthService>();
 
 var app = builder.Build();
 

@@ -1,10 +1,12 @@
 #!/usr/bin/env bash
 # Starts the API on http://127.0.0.1:5080 with the stand-ins it needs: MariaDB with the stand-in
-# databases, and the world server's SOAP console stand-in (commands logged to .stubs/soap-commands.log).
+# databases, the world server's SOAP console stand-in (commands logged to .stubs/soap-commands.log),
+# and the sample client data files (stubs/dbc/out, which EvdaNix:Dbc:RootPath points at).
 set -euo pipefail
 root="$(cd "$(dirname "$0")/.." && pwd)"
 "$root/stubs/db/start.sh"
 mkdir -p "$root/.stubs"
+python3 "$root/stubs/dbc/make_dbc.py" >/dev/null
 pkill -f "stubs/soap/soap_server.py" 2>/dev/null || true
 nohup python3 "$root/stubs/soap/soap_server.py" --port 7878 --log "$root/.stubs/soap-commands.log" >/dev/null 2>&1 &
 cd "$root/src"

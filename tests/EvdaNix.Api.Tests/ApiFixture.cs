@@ -1,7 +1,7 @@
 /*
  * Runs the program in-process through its real HTTP pipeline against MariaDB on 127.0.0.1: makes
  * fresh evdanix_test_* databases from the stand-in layouts under stubs/db, starts the SOAP
- * stand-in on a free port, and points the settings at both.
+ * stand-in on a free port, writes sample client data files, and points the settings at them.
  */
 using System.Diagnostics;
 using System.Net;
@@ -54,6 +54,7 @@ public sealed class ApiFixture : WebApplicationFactory<Program>
             Settings[$"EvdaNix:Expansions:{kind}:Soap:Url"] = $"http://127.0.0.1:{soapPort}/{slug}";
         }
         Settings["Security:EnableRateLimiting"] = "false";
+        Settings["EvdaNix:Dbc:RootPath"] = DbcFiles.SampleRoot();
     }
 
     protected override void ConfigureWebHost(IWebHostBuilder builder)

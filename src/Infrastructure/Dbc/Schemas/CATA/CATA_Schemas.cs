@@ -126,3 +126,137 @@ public sealed class CataCreatureDisplaySchema : DbcSchemaBase<CreatureDisplayInf
         PortraitTexture = raw.GetStringOrDefault(9, string.Empty),
     };
 }
+
+// Cataclysm 4.3.4 keeps one language per file, so every text column is a single field.
+
+public sealed class CataItemSchema : DbcSchemaBase<ItemRecord>
+{
+    public override string FileName => "Item.dbc";
+
+    // { 0:ID, 1:Class, 2:Subclass, 3:SoundOverrideSubclass, 4:Material,
+    //   5:DisplayInfoID, 6:InventoryType, 7:SheatheType }
+    public override ItemRecord ProjectTyped(DbcRecord raw) => new()
+    {
+        Entry                 = raw.GetInt32OrDefault(0, 0),
+        ClassId               = raw.GetInt32OrDefault(1, 0),
+        SubclassId            = raw.GetInt32OrDefault(2, 0),
+        SoundOverrideSubclass = raw.GetInt32OrDefault(3, 0),
+        Material              = raw.GetInt32OrDefault(4, 0),
+        DisplayId             = raw.GetInt32OrDefault(5, 0),
+        InventoryType         = raw.GetInt32OrDefault(6, 0),
+        SheatheType           = raw.GetInt32OrDefault(7, 0),
+    };
+}
+
+// Category, Dispel and Mechanic moved to SpellCategories.dbc, which the bundle does not read.
+public sealed class CataSpellSchema : DbcSchemaBase<SpellRecord>
+{
+    public override string FileName => "Spell.dbc";
+
+    // { 0:ID, 1:Attributes, 2:AttributesEx, 19:SpellIconID, 21:Name, 22:Rank, 25:SchoolMask }
+    public override SpellRecord ProjectTyped(DbcRecord raw) => new()
+    {
+        Id           = raw.GetInt32OrDefault(0, 0),
+        Attributes   = raw.GetInt32OrDefault(1, 0),
+        AttributesEx = raw.GetInt32OrDefault(2, 0),
+        SpellIconId  = raw.GetInt32OrDefault(19, 0),
+        Name         = raw.GetStringOrDefault(21, string.Empty),
+        Rank         = raw.GetStringOrDefault(22, string.Empty),
+        SchoolMask   = raw.GetInt32OrDefault(25, 0),
+    };
+}
+
+public sealed class CataMapSchema : DbcSchemaBase<MapRecord>
+{
+    public override string FileName => "Map.dbc";
+
+    // { 0:ID, 1:Directory, 2:InstanceType, 3:Flags, 5:MapName }
+    public override MapRecord ProjectTyped(DbcRecord raw) => new()
+    {
+        Id           = raw.GetInt32OrDefault(0, 0),
+        Directory    = raw.GetStringOrDefault(1, string.Empty),
+        InstanceType = raw.GetInt32OrDefault(2, 0),
+        Flags        = raw.GetInt32OrDefault(3, 0),
+        MapName      = raw.GetStringOrDefault(5, string.Empty),
+    };
+}
+
+public sealed class CataItemSetSchema : DbcSchemaBase<ItemSetRecord>
+{
+    public override string FileName => "ItemSet.dbc";
+
+    // { 0:ID, 1:Name, 2-18:Item[17], 19-26:SpellID[8], 27-34:Threshold[8] }
+    public override ItemSetRecord ProjectTyped(DbcRecord raw) => new()
+    {
+        Id            = raw.GetInt32OrDefault(0, 0),
+        Name          = raw.GetStringOrDefault(1, string.Empty),
+        ItemIds       = Enumerable.Range(2, 17).Select(i => raw.GetInt32OrDefault(i, 0)).ToArray(),
+        SetSpellIds   = Enumerable.Range(19, 8).Select(i => raw.GetInt32OrDefault(i, 0)).ToArray(),
+        SetThresholds = Enumerable.Range(27, 8).Select(i => raw.GetInt32OrDefault(i, 0)).ToArray(),
+        SpellId       = raw.GetInt32OrDefault(19, 0),
+    };
+}
+
+// The class lives on TalentTab.dbc, which the bundle does not read.
+public sealed class CataTalentSchema : DbcSchemaBase<TalentRecord>
+{
+    public override string FileName => "Talent.dbc";
+
+    // { 0:ID, 1:TabID, 2:Row, 3:Column, 4-8:SpellRank[5] }
+    public override TalentRecord ProjectTyped(DbcRecord raw)
+    {
+        var ranks = Enumerable.Range(4, 5).Select(i => raw.GetInt32OrDefault(i, 0)).ToArray();
+        return new()
+        {
+            Id          = raw.GetInt32OrDefault(0, 0),
+            TabId       = raw.GetInt32OrDefault(1, 0),
+            TierId      = raw.GetInt32OrDefault(2, 0),
+            ColumnIndex = raw.GetInt32OrDefault(3, 0),
+            SpellId     = ranks[0],
+            SpellRanks  = ranks,
+            Ranks       = Math.Max(1, ranks.Count(s => s != 0)),
+        };
+    }
+}
+
+public sealed class CataItemDisplaySchema : DbcSchemaBase<ItemDisplayInfoRecord>
+{
+    public override string FileName => "ItemDisplayInfo.dbc";
+
+    // { 0:ID, 1-2:Model[2], 3-4:ModelTexture[2], 5-6:InventoryIcon[2], 7-9:GeosetGroup[3] }
+    public override ItemDisplayInfoRecord ProjectTyped(DbcRecord raw) => new()
+    {
+        Id            = raw.GetInt32OrDefault(0, 0),
+        Model1        = raw.GetStringOrDefault(1, string.Empty),
+        Model2        = raw.GetStringOrDefault(2, string.Empty),
+        Texture       = raw.GetStringOrDefault(3, string.Empty),
+        InventoryIcon = raw.GetStringOrDefault(5, string.Empty),
+        GeosetGroup   = raw.GetInt32OrDefault(7, 0),
+    };
+}
+
+public sealed class CataGemPropertiesSchema : DbcSchemaBase<GemPropertiesRecord>
+{
+    public override string FileName => "GemProperties.dbc";
+
+    // { 0:ID, 1:EnchantmentID, 2:MaxCountInv, 3:MaxCountItem, 4:Color, 5:MinItemLevel }
+    public override GemPropertiesRecord ProjectTyped(DbcRecord raw) => new()
+    {
+        Id                   = raw.GetInt32OrDefault(0, 0),
+        SpellItemEnchantment = raw.GetInt32OrDefault(1, 0),
+        MaxCount             = raw.GetInt32OrDefault(2, 0),
+        ColorMask            = raw.GetInt32OrDefault(4, 0),
+        MinLevel             = raw.GetInt32OrDefault(5, 0),
+    };
+}
+
+public sealed class CataSpellIconSchema : DbcSchemaBase<SpellIconRecord>
+{
+    public override string FileName => "SpellIcon.dbc";
+
+    public override SpellIconRecord ProjectTyped(DbcRecord raw) => new()
+    {
+        Id              = raw.GetInt32OrDefault(0, 0),
+        TextureFilename = raw.GetStringOrDefault(1, string.Empty),
+    };
+}

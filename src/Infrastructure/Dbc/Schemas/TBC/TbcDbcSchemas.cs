@@ -19,18 +19,6 @@ public sealed class TbcFactionSchema : DbcSchemaBase<FactionRecord>
     };
 }
 
-public sealed class TbcChrClassesSchema : DbcSchemaBase<ChrClassRecord>
-{
-    public override string FileName => "ChrClasses.dbc";
-    public override ChrClassRecord ProjectTyped(DbcRecord raw) => new()
-    {
-        Id        = raw.GetInt32OrDefault(0,  0),
-        Name      = raw.GetStringOrDefault(4, ""),
-        PowerType = raw.GetInt32OrDefault(2,  0),
-        FileName  = raw.GetStringOrDefault(55, "")
-    };
-}
-
 public sealed class TbcChrRacesSchema : DbcSchemaBase<ChrRaceRecord>
 {
     public override string FileName => "ChrRaces.dbc";
@@ -95,20 +83,6 @@ public sealed class TbcTalentSchema : DbcSchemaBase<TalentRecord>
     }
 }
 
-// ── GemProperties.dbc ─────────────────────────────────────────────────────────
-public sealed class TbcGemPropertiesSchema : DbcSchemaBase<GemPropertiesRecord>
-{
-    public override string FileName => "GemProperties.dbc";
-    public override GemPropertiesRecord ProjectTyped(DbcRecord raw) => new()
-    {
-        Id                   = raw.GetInt32OrDefault(0, 0),
-        SpellItemEnchantment = raw.GetInt32OrDefault(1, 0),
-        MaxCount             = raw.GetInt32OrDefault(2, 0),
-        MinLevel             = 0,
-        ColorMask            = raw.GetInt32OrDefault(4, 0)
-    };
-}
-
 // ── Map.dbc ──────────────────────────────────────────────────────────────────
 public sealed class TbcMapSchema : DbcSchemaBase<MapRecord>
 {
@@ -120,37 +94,6 @@ public sealed class TbcMapSchema : DbcSchemaBase<MapRecord>
         InstanceType = raw.GetInt32OrDefault(2, 0),
         Flags        = raw.GetInt32OrDefault(3, 0),
         MapName      = raw.GetStringOrDefault(4, "") // Name
-    };
-}
-
-// ── AreaTable.dbc ──────────────────────────────────────────────────────────
-public sealed class TbcAreaTableSchema : DbcSchemaBase<AreaRecord>
-{
-    public override string FileName => "AreaTable.dbc";
-    public override AreaRecord ProjectTyped(DbcRecord raw) => new()
-    {
-        Id             = raw.GetInt32OrDefault(0, 0),
-        ContinentId    = raw.GetInt32OrDefault(1, 0),
-        ParentAreaId   = raw.GetInt32OrDefault(2, 0),
-        AreaBit        = raw.GetInt32OrDefault(3, 0),
-        Flags          = raw.GetInt32OrDefault(4, 0),
-        ExplorationLevel= raw.GetInt32OrDefault(10, 0),
-        AreaName       = raw.GetStringOrDefault(11, ""),
-    };
-}
-
-// ── ItemDisplayInfo.dbc ────────────────────────────────────────────────────
-public sealed class TbcItemDisplaySchema : DbcSchemaBase<ItemDisplayInfoRecord>
-{
-    public override string FileName => "ItemDisplayInfo.dbc";
-    public override ItemDisplayInfoRecord ProjectTyped(DbcRecord raw) => new()
-    {
-        Id              = raw.GetInt32OrDefault(0, 0),
-        Model1          = raw.GetStringOrDefault(1, ""),
-        Model2          = raw.GetStringOrDefault(2, ""),
-        Texture         = raw.GetStringOrDefault(3, ""),
-        InventoryIcon   = raw.GetStringOrDefault(5, ""),
-        GeosetGroup     = raw.GetInt32OrDefault(7, 0)
     };
 }
 
@@ -192,50 +135,6 @@ public sealed class TbcAchievementSchema : DbcSchemaBase<AchievementRecord>
     };
 }
 
-// ── CreatureDisplayInfo.dbc ────────────────────────────────────────────────────
-public sealed class TbcCreatureDisplaySchema : DbcSchemaBase<CreatureDisplayInfoRecord>
-{
-    public override string FileName => "CreatureDisplayInfo.dbc";
-    public override CreatureDisplayInfoRecord ProjectTyped(DbcRecord raw) => new()
-    {
-        Id = raw.GetInt32OrDefault(0, 0),
-        ModelId = raw.GetInt32OrDefault(1, 0),
-        Scale = raw.GetFloatOrDefault(4, 1.0f),
-        Texture1 = raw.GetStringOrDefault(6, ""),
-        Texture2 = raw.GetStringOrDefault(7, ""),
-        Texture3 = raw.GetStringOrDefault(8, ""),
-        PortraitTexture = raw.GetStringOrDefault(9, "")
-    };
-}
-
-// ── CharTitles.dbc ──────────────────────────────────────────────────────────
-public sealed class TbcCharTitlesSchema : DbcSchemaBase<CharTitleRecord>
-{
-    public override string FileName => "CharTitles.dbc";
-    public override CharTitleRecord ProjectTyped(DbcRecord raw) => new()
-    {
-        Id = raw.GetInt32OrDefault(0, 0),
-        MaskId = raw.GetInt32OrDefault(36, 0),
-        Name = raw.GetStringOrDefault(2, ""),
-        NameFemale = raw.GetStringOrDefault(19, "")
-    };
-}
-
-// ── SpellItemEnchantment.dbc ───────────────────────────────────────────────
-public sealed class TbcEnchantmentSchema : DbcSchemaBase<ItemEnchantmentRecord>
-{
-    public override string FileName => "SpellItemEnchantment.dbc";
-    public override ItemEnchantmentRecord ProjectTyped(DbcRecord raw) => new()
-    {
-        Id = raw.GetInt32OrDefault(0, 0),
-        Charges = raw.GetInt32OrDefault(1, 0),
-        EffectType = raw.GetInt32OrDefault(1, 0),
-        EffectSpellId = raw.GetInt32OrDefault(4, 0),
-        EffectAmount = raw.GetInt32OrDefault(7, 0),
-        Name = raw.GetStringOrDefault(13, "")
-    };
-}
-
 // ── ItemSet.dbc ────────────────────────────────────────────────────────────
 public sealed class TbcItemSetSchema : DbcSchemaBase<ItemSetRecord>
 {
@@ -269,16 +168,5 @@ public sealed class TbcItemSetSchema : DbcSchemaBase<ItemSetRecord>
             raw.GetInt32OrDefault(49, 0), raw.GetInt32OrDefault(50, 0)
         ],
         SpellId = raw.GetInt32OrDefault(35, 0)
-    };
-}
-
-// ── SpellIcon.dbc ──────────────────────────────────────────────────────────
-public sealed class TbcSpellIconSchema : DbcSchemaBase<SpellIconRecord>
-{
-    public override string FileName => "SpellIcon.dbc";
-    public override SpellIconRecord ProjectTyped(DbcRecord raw) => new()
-    {
-        Id = raw.GetInt32OrDefault(0, 0),
-        TextureFilename = raw.GetStringOrDefault(1, "")
     };
 }
