@@ -3,10 +3,12 @@
  * web API.
  */
 using EvdaNix.Api.Application.Abstractions.Auth;
+using EvdaNix.Api.Application.Abstractions.Dbc;
 using EvdaNix.Api.Application.Abstractions.Persistence;
 using EvdaNix.Api.Application.Abstractions.Services;
 using EvdaNix.Api.Application.Configuration;
 using EvdaNix.Api.Infrastructure.Auth;
+using EvdaNix.Api.Infrastructure.Dbc;
 using EvdaNix.Api.Infrastructure.Game;
 using EvdaNix.Api.Infrastructure.Persistence;
 using EvdaNix.Api.Infrastructure.Services;
@@ -44,6 +46,9 @@ services.AddSingleton<IRefreshTokenStore, InMemoryRefreshTokenStore>();
 services.AddSingleton<IPasswordVerifier, PasswordVerifier>();
 services.AddScoped<IAccountRepository, DapperAccountRepository>();
 services.AddScoped<IAuthService, AuthService>();
+services.AddActiveExpansionDbcProviders(builder.Configuration);
+services.AddSingleton<IDbcProviderFactory, DbcProviderFactory>();
+services.AddScoped<ISystemHealthService, SystemHealthService>();
 
 var app = builder.Build();
 
