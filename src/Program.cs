@@ -6,6 +6,7 @@ using EvdaNix.Api.Application.Abstractions.Persistence;
 using EvdaNix.Api.Application.Abstractions.Services;
 using EvdaNix.Api.Application.Configuration;
 using EvdaNix.Api.Infrastructure.Game;
+using EvdaNix.Api.Infrastructure.Payments;
 using EvdaNix.Api.Infrastructure.Persistence;
 using EvdaNix.Api.Infrastructure.Services;
 using EvdaNix.Api.Presentation.Filters;
@@ -22,13 +23,25 @@ services.AddControllers(o => o.Filters.Add<ApiExceptionFilter>());
 services.AddAuthentication();
 services.AddAuthorization();
 services.AddHttpClient("worldserver");
+services.AddHttpClient("zarinpal");
 
 services.AddSingleton<IExpansionConnectionFactory, ExpansionConnectionFactory>();
 services.AddSingleton<IGameCommandService, SoapGameCommandService>();
 services.AddScoped<IRealmRepository, DapperRealmRepository>();
 services.AddScoped<IRealmService, RealmService>();
+services.AddSingleton<IPaymentGateway, ZarinPalGateway>();
+services.AddScoped<IShopRepository, DapperShopRepository>();
+services.AddScoped<IWalletRepository, DapperWalletRepository>();
+services.AddScoped<IWalletService, WalletService>();
+services.AddScoped<ITopUpService, TopUpService>();
 
 var app = builder.Build();
+
+// The API's own shop, wallet and order tables, created once at start.
+using (var scope = app.Services.CreateScope())
+{
+    await scope.ServiceProvider.GetRequiredService<IShopRepository>().EnsureSchemaAsync().ConfigureAwait(false);
+}
 
 app.UseCors(SecurityConfiguration.CorsPolicy);
 app.UseAuthentication();

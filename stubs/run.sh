@@ -1,11 +1,13 @@
 #!/usr/bin/env bash
 # Starts the API on http://127.0.0.1:5080 with the stand-ins it needs: MariaDB with the stand-in
-# databases, and the world server's SOAP console stand-in (commands logged to .stubs/soap-commands.log).
+# databases, the world server's SOAP console stand-in (commands logged to .stubs/soap-commands.log),
+# and the ZarinPal payment gateway stand-in on 127.0.0.1:7879 (every verification unpaid).
 set -euo pipefail
 root="$(cd "$(dirname "$0")/.." && pwd)"
 "$root/stubs/db/start.sh"
 mkdir -p "$root/.stubs"
 pkill -f "stubs/soap/soap_server.py" 2>/dev/null || true
 nohup python3 "$root/stubs/soap/soap_server.py" --port 7878 --log "$root/.stubs/soap-commands.log" >/dev/null 2>&1 &
+nohup python3 "$root/stubs/zarinpal/zarinpal_server.py" --port 7879 >/dev/null 2>&1 &
 cd "$root/src"
 exec dotnet run --urls "${URLS:-http://127.0.0.1:5080}"

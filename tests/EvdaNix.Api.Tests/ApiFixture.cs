@@ -1,7 +1,7 @@
 /*
  * Runs the program in-process through its real HTTP pipeline against MariaDB on 127.0.0.1: makes
- * fresh evdanix_test_* databases from the stand-in layouts under stubs/db, starts the SOAP
- * stand-in on a free port, and points the settings at both.
+ * fresh evdanix_test_* databases from the stand-in layouts under stubs/db, starts the SOAP and
+ * ZarinPal stand-ins on free ports, and points the settings at them.
  */
 using System.Diagnostics;
 using System.Net;
@@ -28,7 +28,7 @@ public sealed class ApiFixture : WebApplicationFactory<Program>
     public static string Root { get; } = FindRoot();
     public string SoapLog { get; } = Path.Combine(Path.GetTempPath(), $"evdanix-soap-{Guid.NewGuid():N}.log");
     public Dictionary<string, string?> Settings { get; } = new();
-    private readonly Process _soap;
+    private readonly Process _soap, _zarinPal;
 
     public ApiFixture()
     {
@@ -43,6 +43,11 @@ public sealed class ApiFixture : WebApplicationFactory<Program>
         _soap = Process.Start(new ProcessStartInfo("python3",
             $"{Path.Combine(Root, "stubs/soap/soap_server.py")} --port {soapPort} --log {SoapLog} --fail Nobody"))!;
         WaitForPort(soapPort);
+        var payPort = FreePort();
+        _zarinPal = Process.Start("python3", $"{Path.Combine(Root, "stubs/zarinpal/zarinpal_server.py")} --port {payPort}");
+        WaitForPort(payPort);
+        Settings["EvdaNix:Shop:Payment:ZarinPal:ApiUrl"] = $"http://127.0.0.1:{payPort}/pg/v4/payment/";
+        Settings["EvdaNix:Shop:Payment:ZarinPal:StartPayUrl"] = $"http://127.0.0.1:{payPort}/pg/StartPay/";
 
         for (var i = 0; i < Slugs.Length; i++)
         {
@@ -132,6 +137,7 @@ public sealed class ApiFixture : WebApplicationFactory<Program>
     protected override void Dispose(bool disposing)
     {
         if (!_soap.HasExited) _soap.Kill();
+        if (!_zarinPal.HasExited) _zarinPal.Kill();
         base.Dispose(disposing);
     }
 }

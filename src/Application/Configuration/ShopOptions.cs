@@ -55,6 +55,11 @@ public sealed class ZarinPalOptions
     public long MaxAmountToman { get; set; } = 100_000_000;
     public string Description { get; set; } = "EvdaNix wallet top-up";
     public int TimeoutSeconds { get; set; } = 20;
+    /// <summary>
+    /// The gateway's API and pay-page addresses; left empty, ZarinPal's own (sandbox or live).
+    /// </summary>
+    public string ApiUrl { get; set; } = string.Empty;
+    public string StartPayUrl { get; set; } = string.Empty;
 }
 
 public sealed class ExpansionOptions

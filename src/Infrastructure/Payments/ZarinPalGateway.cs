@@ -98,7 +98,7 @@ public sealed class ZarinPalGateway : IPaymentGateway
         if (string.IsNullOrWhiteSpace(authority))
             return Result.Fail<PaymentTicket>("SHOP_GATEWAY_ERROR", "The gateway accepted the request but returned no authority token.");
 
-        var startPay = Merchant.Sandbox ? SandboxStartPay : LiveStartPay;
+        var startPay = Merchant.StartPayUrl is { Length: > 0 } url ? url : Merchant.Sandbox ? SandboxStartPay : LiveStartPay;
         return Result.Ok(new PaymentTicket(authority, startPay + authority));
     }
 
@@ -142,11 +142,11 @@ public sealed class ZarinPalGateway : IPaymentGateway
 
         return Result.Ok(new PaymentVerification(
             true,
-            alreadyVerified: code == CodeAlreadyVerified,
-            referenceId: ReadString(root, "data", "ref_id"),
-            cardPan: ReadString(root, "data", "card_pan"),
-            gatewayCode: code,
-            message: Describe(root, code, "Verified.")));
+            AlreadyVerified: code == CodeAlreadyVerified,
+            RefId: ReadString(root, "data", "ref_id"),
+            CardPan: ReadString(root, "data", "card_pan"),
+            Code: code,
+            Message: Describe(root, code, "Verified.")));
     }
 
     /// <summary>
@@ -160,7 +160,7 @@ public sealed class ZarinPalGateway : IPaymentGateway
     /// </summary>
     private async Task<Result<JsonDocument>> PostAsync(string path, Dictionary<string, object?> body, CancellationToken ct)
     {
-        var baseUrl = Merchant.Sandbox ? SandboxApi : LiveApi;
+        var baseUrl = Merchant.ApiUrl is { Length: > 0 } url ? url : Merchant.Sandbox ? SandboxApi : LiveApi;
         var timeout = Merchant.TimeoutSeconds <= 0 ? 20 : Merchant.TimeoutSeconds;
 
         try

@@ -99,6 +99,18 @@ public sealed class TopUpStartedDto
     public required long AmountRial { get; init; }
 }
 
+/// <summary>A top-up asked for either in tokens (Coins) or as an Amount of money in Currency.</summary>
+public sealed class TopUpRequest
+{
+    public int AccountId { get; set; }
+    public int Coins { get; set; }
+    public long Amount { get; set; }
+    public string Currency { get; set; } = "toman";
+    public string? Description { get; set; }
+    public string? Mobile { get; set; }
+    public string? Email { get; set; }
+}
+
 public sealed class TopUpVerifyRequest
 {
     public int AccountId { get; set; }
