@@ -274,7 +274,7 @@ public sealed class TopUpService(
         // names that status.
         if (!string.Equals(order.Status, "paid", StringComparison.OrdinalIgnoreCase))
         {
-            return Result.Fail<TopUpResultDto>("SHOP_PAYMENT_NOT_VERIFIED",
+            return Result.Fail<TopUpResultDto>("SHOP_ORDER_ALREADY_SETTLED",
                 $"That payment attempt is marked {order.Status}.");
         }
 

@@ -10,11 +10,11 @@ public sealed class WalletLedgerInsert
     public int AccountId { get; init; }
     public int BattlenetAccountId { get; init; }
     /// <summary><c>"credit"</c> or <c>"debit"</c>.</summary>
-    public string Direction { get; init; } = "debit";
+    public string Direction { get; init; } = string.Empty;
     public int Amount { get; init; }
     public int BalanceBefore { get; init; }
     public int BalanceAfter { get; init; }
     public string Reason { get; init; } = string.Empty;
-    public string? Reference { get; init; }
-    public string? Note { get; init; }
+    public string Reference { get; init; } = string.Empty;
+    public string Note { get; init; } = string.Empty;
 }

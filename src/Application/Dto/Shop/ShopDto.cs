@@ -105,7 +105,7 @@ public sealed class TopUpRequest
     public int AccountId { get; set; }
     public int Coins { get; set; }
     public long Amount { get; set; }
-    public string Currency { get; set; } = "toman";
+    public string Currency { get; set; } = string.Empty;
     public string? Description { get; set; }
     public string? Mobile { get; set; }
     public string? Email { get; set; }
