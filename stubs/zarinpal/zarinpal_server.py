@@ -15,7 +15,7 @@ from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 class Handler(BaseHTTPRequestHandler):
     def do_POST(self):
         try:
-            body = json.loads(self.rfile.read(int(self.headers.get("Content-Length", 0))) or b"{}")
+            body = json.loads(self.read_body() or b"{}")
         except ValueError:
             body = {}
         if not body.get("merchant_id") or int(body.get("amount") or 0) <= 0:
@@ -26,6 +26,16 @@ class Handler(BaseHTTPRequestHandler):
         if self.path.endswith("/verify.json"):
             return self.reply(200, {"data": [], "errors": {"code": -51, "message": "Session is not valid, session is not active paid try.", "validations": []}})
         self.reply(404, {"data": [], "errors": {"code": -404, "message": "Not found."}})
+
+    def read_body(self):
+        if self.headers.get("Transfer-Encoding", "").lower() != "chunked":
+            return self.rfile.read(int(self.headers.get("Content-Length", 0)))
+        data = b""
+        while size := int(self.rfile.readline().split(b";")[0], 16):
+            data += self.rfile.read(size)
+            self.rfile.readline()
+        self.rfile.readline()
+        return data
 
     def do_GET(self):
         self.reply(200, {"page": "stand-in pay page; no payment is taken", "authority": self.path.rsplit("/", 1)[-1]})

@@ -6,7 +6,7 @@ namespace EvdaNix.Api.Application.Constants;
 
 public static class ShopLocales
 {
-    public static readonly string[] All =
+    private static readonly string[] All =
         ["us", "gb", "kr", "fr", "de", "cn", "tw", "es", "mx", "ru", "pt", "br", "it", "ua", "fa"];
 
     public static string Normalize(string? locale)
