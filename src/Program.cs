@@ -10,6 +10,7 @@ using EvdaNix.Api.Application.Configuration;
 using EvdaNix.Api.Infrastructure.Auth;
 using EvdaNix.Api.Infrastructure.Dbc;
 using EvdaNix.Api.Infrastructure.Game;
+using EvdaNix.Api.Infrastructure.Payments;
 using EvdaNix.Api.Infrastructure.Persistence;
 using EvdaNix.Api.Infrastructure.Services;
 using EvdaNix.Api.Presentation.Filters;
@@ -37,6 +38,7 @@ services.AddAuthentication(JwtBearerDefaults.AuthenticationScheme).AddJwtBearer(
     });
 services.AddAuthorization();
 services.AddHttpClient("worldserver");
+services.AddHttpClient("zarinpal");
 
 services.AddSingleton<IExpansionConnectionFactory, ExpansionConnectionFactory>();
 services.AddSingleton<IGameCommandService, SoapGameCommandService>();
@@ -49,8 +51,19 @@ services.AddScoped<IAuthService, AuthService>();
 services.AddActiveExpansionDbcProviders(builder.Configuration);
 services.AddSingleton<IDbcProviderFactory, DbcProviderFactory>();
 services.AddScoped<ISystemHealthService, SystemHealthService>();
+services.AddSingleton<IPaymentGateway, ZarinPalGateway>();
+services.AddScoped<IShopRepository, DapperShopRepository>();
+services.AddScoped<IWalletRepository, DapperWalletRepository>();
+services.AddScoped<IWalletService, WalletService>();
+services.AddScoped<ITopUpService, TopUpService>();
 
 var app = builder.Build();
+
+// The API's own shop, wallet and order tables, created once at start.
+using (var scope = app.Services.CreateScope())
+{
+    await scope.ServiceProvider.GetRequiredService<IShopRepository>().EnsureSchemaAsync().ConfigureAwait(false);
+}
 
 app.UseCors(SecurityConfiguration.CorsPolicy);
 app.UseAuthentication();

@@ -59,5 +59,9 @@ CREATE TABLE IF NOT EXISTS `battlenet_accounts` (
   `id`            INT UNSIGNED NOT NULL AUTO_INCREMENT,
   `email`         VARCHAR(320) NOT NULL,
   `sha_pass_hash` VARCHAR(64)  NOT NULL DEFAULT '',
+  `balans`        INT UNSIGNED NOT NULL DEFAULT 0,
+  `karma`         INT UNSIGNED NOT NULL DEFAULT 0,
+  `donate`        INT UNSIGNED NOT NULL DEFAULT 0,
+  `activate`      TINYINT UNSIGNED NOT NULL DEFAULT 1,
   PRIMARY KEY (`id`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;
