@@ -266,15 +266,15 @@ public sealed class TopUpService(
 
     /// <summary>
     /// Answer for a settlement attempt that found the order already decided: paid gives back
-    /// the balance; anything else repeats the outcome already given.
+    /// the balance; anything else is refused as already settled.
     /// </summary>
     private async Task<Result<TopUpResultDto>> AlreadyDecidedAsync(PaymentOrderRecord order, CancellationToken ct)
     {
-        // Any status other than paid, whether failed, canceled or pending, returns a failure that
-        // names that status.
+        // Any status other than paid, whether failed, canceled or pending, returns an
+        // already-settled failure that names that status.
         if (!string.Equals(order.Status, "paid", StringComparison.OrdinalIgnoreCase))
         {
-            return Result.Fail<TopUpResultDto>("SHOP_PAYMENT_NOT_VERIFIED",
+            return Result.Fail<TopUpResultDto>("SHOP_ORDER_ALREADY_SETTLED",
                 $"That payment attempt is marked {order.Status}.");
         }
 
