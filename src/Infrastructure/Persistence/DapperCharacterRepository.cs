@@ -841,7 +841,7 @@ public sealed class DapperCharacterRepository : ICharacterRepository
             DbRow.Int(r, "spec"))).ToArray();
 
         // IdKind is SpellId only when the column is named exactly "spell"; any other name is
-        // reported as TalentId.
+        // reported as TalentDbcId.
         return new CharacterTalentSet
         {
             IdKind = s.TalentColumn == "spell" ? TalentIdKind.SpellId : TalentIdKind.TalentDbcId,

@@ -56,7 +56,7 @@ public sealed class DapperItemTemplateRepository : IItemTemplateRepository
         return string.Join(", ", cols);
     }
 
-    private static ItemTemplateRecord Map(IDictionary<string, object?> r, ExpansionKind expansion)
+    private static ItemTemplateRecord Map(IDictionary<string, object> r, ExpansionKind expansion)
     {
         var stats = new List<ItemStatEntry>(10);
         for (var i = 1; i <= 10; i++)
@@ -145,7 +145,7 @@ public sealed class DapperItemTemplateRepository : IItemTemplateRepository
     {
         await using var conn = await _factory.OpenAsync(ExpansionDatabase.World, expansion, ct).ConfigureAwait(false);
         var rows = (await conn.QueryAsync(new CommandDefinition(sql, parameters, cancellationToken: ct)).ConfigureAwait(false))
-            .Cast<IDictionary<string, object?>>();
+            .Cast<IDictionary<string, object>>();
         return rows.Select(r => Map(r, expansion)).ToArray();
     }
 
@@ -200,7 +200,7 @@ public sealed class DapperItemTemplateRepository : IItemTemplateRepository
             new CommandDefinition($"SELECT COUNT(*) FROM `item_template` {where};", p, cancellationToken: ct)).ConfigureAwait(false);
         var rows = (await conn.QueryAsync(new CommandDefinition(
             $"SELECT {Columns} FROM `item_template` {where} ORDER BY `ItemLevel` DESC, `entry` ASC LIMIT @Take OFFSET @Skip;",
-            p, cancellationToken: ct)).ConfigureAwait(false)).Cast<IDictionary<string, object?>>();
+            p, cancellationToken: ct)).ConfigureAwait(false)).Cast<IDictionary<string, object>>();
         return new PagedResult<ItemTemplateRecord>
         {
             Items = rows.Select(r => Map(r, expansion)).ToArray(),

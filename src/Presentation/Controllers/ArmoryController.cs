@@ -258,7 +258,7 @@ namespace EvdaNix.Api.Presentation.Controllers
 
             int status = StatusFor(r.Code);
             return StatusCode(status, ApiResponse<T>.Fail(
-                status: status,
+                statusCode: status,
                 code: r.Code ?? "ARMORY_ERROR",
                 message: r.Error ?? "The request could not be completed."));
         }
