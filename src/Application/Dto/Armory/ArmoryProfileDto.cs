@@ -6,7 +6,6 @@
  * members declared nullable. The only logic is ArmoryProgressDto.Format, which turns a seconds
  * count into short text such as "12d 3h 20m".
  */
-using EvdaNix.Api.Application.Services.Common;
 
 namespace EvdaNix.Api.Application.Dto.Armory;
 
