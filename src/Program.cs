@@ -49,6 +49,7 @@ services.AddScoped<IItemTemplateRepository, DapperItemTemplateRepository>();
 services.AddScoped<ICharacterOwnershipValidator, DapperCharacterOwnershipValidator>();
 services.AddScoped<ITooltipService, TooltipService>();
 services.AddScoped<IArmoryService, ArmoryService>();
+services.AddScoped<IDashboardService, DashboardService>();
 services.AddScoped<IRankingService, RankingService>();
 services.AddSingleton<IRefreshTokenStore, InMemoryRefreshTokenStore>();
 services.AddSingleton<IPasswordVerifier, PasswordVerifier>();

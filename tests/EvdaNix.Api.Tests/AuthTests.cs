@@ -127,4 +127,36 @@ public sealed class AuthTests
         (status, _) = await PostAsync("/api/auth/refresh", new { refreshToken = second });
         Assert.Equal(HttpStatusCode.Unauthorized, status);
     }
+
+    [Fact]
+    public async Task DashboardAndCharactersShowWhatTheAccountOwns()
+    {
+        var (token, id) = await _api.SignInAsync("panel");
+        await ApiFixture.SqlAsync("auth",
+            "UPDATE battlenet_accounts b JOIN account a ON a.battlenet_account = b.id SET b.balans = 250, b.donate = 20000 WHERE a.id = @id", new { id });
+        foreach (var slug in ApiFixture.Slugs) await ApiFixture.SqlAsync($"{slug}_characters", "DELETE FROM characters");
+        await ApiFixture.SqlAsync("wotlk_characters",
+            "INSERT INTO characters (guid, account, name, race, class, level) VALUES (1, @id, 'Uther', 1, 2, 80), (2, @id, 'Varian', 1, 1, 70), (3, @other, 'Thrall', 2, 7, 80)",
+            new { id, other = id + 1 });
+        await ApiFixture.SqlAsync("legion_characters", "INSERT INTO characters (guid, account, name, race, class, level) VALUES (1, @id, 'Maiev', 4, 4, 110)", new { id });
+
+        var (status, body) = await _api.GetAsync("/api/account/dashboard", token);
+        Assert.Equal(HttpStatusCode.OK, status);
+        var data = body.GetProperty("data");
+        Assert.Equal("panel", data.GetProperty("username").GetString());
+        Assert.Equal(250, data.GetProperty("balance").GetInt32());
+        Assert.Equal("Supporter", data.GetProperty("rank").GetString());
+        Assert.Equal([0, 2, 0, 0, 1], new[] { "tbc", "wotlk", "cata", "mop", "legion" }
+            .Select(e => data.GetProperty(e + "Characters").GetInt32()));
+        Assert.Equal(3, data.GetProperty("totalCharacters").GetInt32());
+
+        (status, body) = await _api.GetAsync("/api/account/characters/wotlk", token);
+        Assert.Equal(HttpStatusCode.OK, status);
+        Assert.Equal(["Uther", "Varian"], body.GetProperty("data").EnumerateArray().Select(c => c.GetProperty("name").GetString()).Order());
+
+        (status, body) = await _api.GetAsync("/api/account/characters/classic", token);
+        Assert.Equal(HttpStatusCode.NotFound, status);
+        (status, _) = await _api.GetAsync("/api/account/dashboard");
+        Assert.Equal(HttpStatusCode.Unauthorized, status);
+    }
 }

@@ -1,12 +1,15 @@
 /*
- * The signed-in account's panel under /api/account. WalletController answers
- * /api/account/transactions.
+ * The signed-in account's panel under /api/account: the account, its dashboard and its characters
+ * in one expansion. WalletController answers /api/account/transactions.
  */
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.RateLimiting;
 using EvdaNix.Api.Application.Abstractions.Services;
 using EvdaNix.Api.Application.Common;
+using EvdaNix.Api.Application.Constants;
+using EvdaNix.Api.Application.Dto.Account;
+using EvdaNix.Api.Application.Dto.Armory;
 using EvdaNix.Api.Application.Dto.Auth;
 using EvdaNix.Api.Presentation.Security;
 
@@ -23,8 +26,15 @@ namespace EvdaNix.Api.Presentation.Controllers;
 public sealed class AccountController : AuthenticatedControllerBase
 {
     private readonly IAuthService _auth;
+    private readonly IDashboardService _dashboard;
+    private readonly IArmoryService _armory;
 
-    public AccountController(IAuthService auth) => _auth = auth;
+    public AccountController(IAuthService auth, IDashboardService dashboard, IArmoryService armory)
+    {
+        _auth = auth;
+        _dashboard = dashboard;
+        _armory = armory;
+    }
 
     /// <summary>The account the token was issued to.</summary>
     [HttpGet("me")]
@@ -41,5 +51,47 @@ public sealed class AccountController : AuthenticatedControllerBase
             ? Ok(ApiResponse<AccountMeDto>.Ok(result.Value!))
             : StatusCode(StatusCodes.Status404NotFound, ApiResponse<AccountMeDto>.Fail(
                 StatusCodes.Status404NotFound, result.Code ?? "ACCOUNT_NOT_FOUND", result.Error ?? "That account does not exist."));
+    }
+
+    /// <summary>The account panel: wallet, character counts and one row per expansion.</summary>
+    [HttpGet("dashboard")]
+    [ProducesResponseType(typeof(ApiResponse<DashboardDto>), StatusCodes.Status200OK)]
+    [ProducesResponseType(typeof(ApiResponse<DashboardDto>), StatusCodes.Status401Unauthorized)]
+    [ProducesResponseType(typeof(ApiResponse<DashboardDto>), StatusCodes.Status404NotFound)]
+    public async Task<IActionResult> Dashboard(CancellationToken ct)
+    {
+        if (!TryGetAccountId<DashboardDto>(out var accountId, out var failure))
+            return failure!;
+
+        return Map(await _dashboard.GetAsync(accountId, ct).ConfigureAwait(false));
+    }
+
+    /// <summary>The account's characters in one expansion.</summary>
+    [HttpGet("characters/{expansion}")]
+    [ProducesResponseType(typeof(ApiResponse<IReadOnlyList<ArmoryCharacterBriefDto>>), StatusCodes.Status200OK)]
+    [ProducesResponseType(typeof(ApiResponse<IReadOnlyList<ArmoryCharacterBriefDto>>), StatusCodes.Status401Unauthorized)]
+    [ProducesResponseType(typeof(ApiResponse<IReadOnlyList<ArmoryCharacterBriefDto>>), StatusCodes.Status404NotFound)]
+    public async Task<IActionResult> Characters(string expansion, CancellationToken ct)
+    {
+        if (!TryGetAccountId<IReadOnlyList<ArmoryCharacterBriefDto>>(out var accountId, out var failure))
+            return failure!;
+
+        if (!ExpansionKindExtensions.TryParseSlug(expansion, out var kind))
+            return Map(Result.Fail<IReadOnlyList<ArmoryCharacterBriefDto>>("EXPANSION_INVALID",
+                $"Unknown expansion '{expansion}'. Valid values: tbc, wotlk, cata, mop, legion."));
+
+        return Map(await _armory.GetAccountCharactersAsync(kind, accountId, ct).ConfigureAwait(false));
+    }
+
+    /// <summary>A failure is 404 for an unknown account or expansion, else 400.</summary>
+    private IActionResult Map<T>(Result<T> r)
+    {
+        if (r.IsSuccess)
+            return Ok(ApiResponse<T>.Ok(r.Value!));
+
+        var status = r.Code is "ACCOUNT_NOT_FOUND" or "EXPANSION_INVALID"
+            ? StatusCodes.Status404NotFound
+            : StatusCodes.Status400BadRequest;
+        return StatusCode(status, ApiResponse<T>.Fail(status, r.Code ?? "ACCOUNT_ERROR", r.Error ?? "The account could not be read."));
     }
 }
