@@ -129,3 +129,58 @@ public sealed class TopUpResultDto
     public required int Balance { get; init; }
     public string Message { get; init; } = string.Empty;
 }
+
+/// <summary>One page of a realm's catalogue, with its category tree when asked for.</summary>
+public sealed class ShopCatalogDto
+{
+    public required ExpansionKind Expansion { get; init; }
+    public required int RealmId { get; init; }
+    public required string RealmName { get; init; }
+    public required string Locale { get; init; }
+    public required string Currency { get; init; }
+    public IReadOnlyList<ShopCategoryDto> Categories { get; init; } = Array.Empty<ShopCategoryDto>();
+    public IReadOnlyList<ShopProductDto> Products { get; init; } = Array.Empty<ShopProductDto>();
+    public long TotalProducts { get; init; }
+    public int Page { get; init; }
+    public int PageSize { get; init; }
+}
+
+public sealed class ShopCategoryDto
+{
+    public required int Id { get; init; }
+    public int ParentId { get; init; }
+    public required string Name { get; init; }
+    public string Description { get; init; } = string.Empty;
+    public int Sort { get; init; }
+    public int Faction { get; init; }
+    public int ProductCount { get; init; }
+    public IReadOnlyList<ShopCategoryDto> Children { get; init; } = Array.Empty<ShopCategoryDto>();
+}
+
+public sealed class ShopProductDto
+{
+    public required int Id { get; init; }
+    public int CategoryId { get; init; }
+    public string CategoryName { get; init; } = string.Empty;
+    public required string Name { get; init; }
+    public string Description { get; init; } = string.Empty;
+    public ShopProductType Type { get; init; }
+    public required string Kind { get; init; }
+    public required string Delivery { get; init; }
+    public int ItemEntry { get; init; }
+    public string Bonus { get; init; } = string.Empty;
+    public string Payload { get; init; } = string.Empty;
+    public int Price { get; init; }
+    public int ListPrice { get; init; }
+    public int DiscountPercent { get; init; }
+    public int KarmaPrice { get; init; }
+    public string Icon { get; init; } = string.Empty;
+    public int Quality { get; init; }
+    public int DisplayId { get; init; }
+    public int Slot { get; init; }
+    public int Faction { get; init; }
+    public bool RequiresCharacter { get; init; }
+    public int Purchases { get; init; }
+    public double? Rating { get; init; }
+    public DateTimeOffset? AddedAt { get; init; }
+}
