@@ -44,6 +44,12 @@ services.AddSingleton<IExpansionConnectionFactory, ExpansionConnectionFactory>()
 services.AddSingleton<IGameCommandService, SoapGameCommandService>();
 services.AddScoped<IRealmRepository, DapperRealmRepository>();
 services.AddScoped<IRealmService, RealmService>();
+services.AddScoped<ICharacterRepository, DapperCharacterRepository>();
+services.AddScoped<IItemTemplateRepository, DapperItemTemplateRepository>();
+services.AddScoped<ICharacterOwnershipValidator, DapperCharacterOwnershipValidator>();
+services.AddScoped<ITooltipService, TooltipService>();
+services.AddScoped<IArmoryService, ArmoryService>();
+services.AddScoped<IRankingService, RankingService>();
 services.AddSingleton<IRefreshTokenStore, InMemoryRefreshTokenStore>();
 services.AddSingleton<IPasswordVerifier, PasswordVerifier>();
 services.AddScoped<IAccountRepository, DapperAccountRepository>();

@@ -841,10 +841,10 @@ public sealed class DapperCharacterRepository : ICharacterRepository
             DbRow.Int(r, "spec"))).ToArray();
 
         // IdKind is SpellId only when the column is named exactly "spell"; any other name is
-        // reported as TalentId.
+        // reported as TalentDbcId.
         return new CharacterTalentSet
         {
-            IdKind = s.TalentColumn == "spell" ? TalentIdKind.SpellId : TalentIdKind.TalentId,
+            IdKind = s.TalentColumn == "spell" ? TalentIdKind.SpellId : TalentIdKind.TalentDbcId,
             DerivedFromSpellbook = false,
             Entries = entries,
         };
@@ -1482,7 +1482,7 @@ public sealed class DapperCharacterRepository : ICharacterRepository
     }
 
     private static ArenaTeamRecord MapArenaTeam(IDictionary<string, object?> r) => new(
-        Id: DbRow.Int(r, "teamid"),
+        TeamId: DbRow.Int(r, "teamid"),
         Name: DbRow.Str(r, "team_name"),
         CaptainGuid: DbRow.ULong(r, "captainguid"),
         Type: DbRow.Int(r, "team_type"),

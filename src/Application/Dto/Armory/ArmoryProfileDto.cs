@@ -6,7 +6,6 @@
  * members declared nullable. The only logic is ArmoryProgressDto.Format, which turns a seconds
  * count into short text such as "12d 3h 20m".
  */
-using EvdaNix.Api.Application.Services.Common;
 
 namespace EvdaNix.Api.Application.Dto.Armory;
 
@@ -409,8 +408,8 @@ public sealed class ArmoryArtifactDto
 }
 
 /// <summary>
-/// The full PvP section repeats the kill and point counters of ArmoryPvpBriefDto without the daily
-/// honor members, and adds arena teams and PvP talents.
+/// The full PvP section repeats the kill, point and honor counters of ArmoryPvpBriefDto, and adds
+/// arena teams and PvP talents.
 /// </summary>
 public sealed class ArmoryPvpDto
 {
@@ -421,6 +420,8 @@ public sealed class ArmoryPvpDto
     public int YesterdayKills { get; init; }
     public int? ArenaPoints { get; init; }
     public int? HonorPoints { get; init; }
+    public int? TodayHonorPoints { get; init; }
+    public int? YesterdayHonorPoints { get; init; }
     public int? HonorLevel { get; init; }
     public int? PrestigeLevel { get; init; }
     public long? HonorAtLevel { get; init; }
