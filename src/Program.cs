@@ -62,6 +62,9 @@ services.AddScoped<IShopRepository, DapperShopRepository>();
 services.AddScoped<IWalletRepository, DapperWalletRepository>();
 services.AddScoped<IWalletService, WalletService>();
 services.AddScoped<ITopUpService, TopUpService>();
+services.AddScoped<IShopMailDelivery, DirectDbMailService>();
+services.AddScoped<IAccountService, AccountService>();
+services.AddScoped<IShopService, ShopService>();
 
 var app = builder.Build();
 

@@ -83,7 +83,7 @@ public sealed class AccountService(
     private const string AtLoginSql = "UPDATE `characters` SET `at_login` = `at_login` | @Flag WHERE `guid` = @Guid";
 
     private static bool IsName(string name, int maxLength, bool spaces)
-        => name.Length is >= 2 && name.Length <= maxLength && name.All(c => char.IsLetter(c) || (spaces && c == ' '));
+        => name.Length >= 2 && name.Length <= maxLength && name.All(c => char.IsLetter(c) || (spaces && c == ' '));
 
     /// <summary>
     /// Checks the account owns the character, then runs the console command (null: none) or the
