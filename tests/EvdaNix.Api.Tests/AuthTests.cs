@@ -1,4 +1,5 @@
 using System.Net;
+using Microsoft.AspNetCore.Hosting;
 using Microsoft.Extensions.Options;
 using EvdaNix.Api.Application.Abstractions.Persistence;
 using EvdaNix.Api.Application.Configuration;
@@ -156,6 +157,9 @@ public sealed class AuthTests
 
         (status, body) = await _api.GetAsync("/api/account/characters/classic", token);
         Assert.Equal(HttpStatusCode.NotFound, status);
+        using var noMop = _api.WithWebHostBuilder(b => b.UseSetting("EvdaNix:Expansions:MOP:Enabled", "false"));
+        using var request = new HttpRequestMessage(HttpMethod.Get, "/api/account/characters/mop") { Headers = { Authorization = new("Bearer", token) } };
+        Assert.Equal(HttpStatusCode.ServiceUnavailable, (await noMop.CreateClient().SendAsync(request)).StatusCode);
         (status, _) = await _api.GetAsync("/api/account/dashboard");
         Assert.Equal(HttpStatusCode.Unauthorized, status);
     }

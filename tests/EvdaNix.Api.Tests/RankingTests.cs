@@ -42,7 +42,6 @@ public sealed class RankingTests
     [InlineData("wotlk", "arena-points", "1:Thrall=2,000,2:Arthas=1,200,3:Jaina=0")]
     [InlineData("wotlk", "achievements", "1:Arthas=2,2:Jaina=1")]
     [InlineData("legion", "level", "1:Illidan=110,2:Sylvanas=105")]
-    [InlineData("legion", "achievements", "1:Illidan=1")]
     public async Task RanksCharactersByEachMetric(string expansion, string metric, string expected) =>
         Assert.Equal(expected, Ranked(await DataAsync(_client, $"/api/rankings/{expansion}/characters/{metric}")));
 

@@ -72,7 +72,10 @@ public sealed class RealmTests
     {
         var (status, body) = await _api.GetAsync("/api/realms/1/status?probeWorldServer=true");
         Assert.Equal(HttpStatusCode.OK, status);
-        Assert.True(body.GetProperty("data").GetProperty("worldServerChecked").GetBoolean());
+        var data = body.GetProperty("data");
+        Assert.Equal("Northrend", data.GetProperty("realm").GetProperty("name").GetString());
+        Assert.True(data.GetProperty("worldServerChecked").GetBoolean());
+        Assert.True(data.GetProperty("worldServerReachable").GetBoolean());
 
         (status, body) = await _api.GetAsync("/api/realms/2/status?probeWorldServer=false");
         Assert.Equal(HttpStatusCode.OK, status);

@@ -45,7 +45,7 @@ public sealed class ShopTests
               (1, 1, 50000, '', '', 0, 0), (2, 2, 50001, '', '', 4, 1), (3, 1, 0, '', '10000000', 1, 0),
               (4, 3, 0, 'l', '', 2, 0), (5, 3, 0, 'a', 'alchemy:450', 8, 0), (6, 3, 0, 'n', 'rename', 3, 0),
               (7, 3, 0, 'r', 'racechange', 3, 0), (8, 3, 0, 'f', 'factionchange', 3, 0), (9, 3, 0, 'c', 'customize', 3, 0),
-              (10, 3, 0, 'u', 'unstuck', 3, 0), (11, 3, 0, 'g', 'guildrename', 3, 0), (12, 3, 0, 'pack1', '85', 9, 0),
+              (10, 3, 0, 'u', 'unstuck', 3, 0), (11, 3, 0, 'g', 'guildrename', 3, 0), (12, 3, 0, 'g1c1', '85', 9, 0),
               (13, 1, 50002, '', '', 0, 2);
             INSERT INTO store_product_locales (product, us, fa) VALUES
               (1, 'Frostmourne', 'Shamshir'), (2, 'Swift Mount', ''), (3, 'Gold', ''), (4, 'Level Boost', ''),

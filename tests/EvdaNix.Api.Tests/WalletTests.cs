@@ -113,11 +113,11 @@ public sealed class WalletTests
         Assert.Equal(HttpStatusCode.Conflict, status);
         Assert.Equal("SHOP_ORDER_ALREADY_SETTLED", body.GetProperty("code").GetString());
 
-        (status, _) = await _api.SendAsync(HttpMethod.Post, "/api/payment/verify", new { authority = "A-unknown" }, token);
-        Assert.Equal(HttpStatusCode.NotFound, status);
+        (status, body) = await _api.SendAsync(HttpMethod.Post, "/api/payment/verify", new { authority = "A-unknown" }, token);
+        Assert.Equal((HttpStatusCode.NotFound, "SHOP_ORDER_NOT_FOUND"), (status, body.GetProperty("code").GetString()));
         var (other, _) = await _api.SignInAsync("unpaid-other");
-        (status, _) = await _api.SendAsync(HttpMethod.Post, "/api/payment/verify", new { authority = await InitiateAsync(token, 1) }, other);
-        Assert.Equal(HttpStatusCode.NotFound, status);
+        (status, body) = await _api.SendAsync(HttpMethod.Post, "/api/payment/verify", new { authority = await InitiateAsync(token, 1) }, other);
+        Assert.Equal((HttpStatusCode.NotFound, "SHOP_ORDER_NOT_FOUND"), (status, body.GetProperty("code").GetString()));
     }
 
     [Fact]

@@ -109,7 +109,6 @@ public sealed class AuthService : IAuthService
         {
             Subject = new ClaimsIdentity([
                 new Claim(JwtRegisteredClaimNames.Sub, account.Id.ToString(System.Globalization.CultureInfo.InvariantCulture)),
-                new Claim(JwtRegisteredClaimNames.UniqueName, account.Username),
             ]),
             Issuer = _options.Issuer,
             Audience = _options.Audience,

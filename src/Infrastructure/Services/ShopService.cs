@@ -448,7 +448,7 @@ public sealed class ShopService : IShopService
             case "pack3": return 3;
         }
         // bonuses like "g1c1" / "g3c4": the class is extracted via BoostPackClassFromBonus
-        if (!string.IsNullOrEmpty(token) && token.Length >= 5 && token[0] == 'g' && char.IsDigit(token[1]) && token.IndexOf('c') > 1)
+        if (!string.IsNullOrEmpty(token) && token.Length >= 4 && token[0] == 'g' && char.IsDigit(token[1]) && token.IndexOf('c') > 1)
         {
             var tier = token[1] - '0';
             if (tier is >= 1 and <= 3) return tier;
@@ -463,7 +463,7 @@ public sealed class ShopService : IShopService
     private static int BoostPackClassFromBonus(string? bonus)
     {
         var token = bonus?.Trim().ToLowerInvariant();
-        if (string.IsNullOrEmpty(token) || token.Length < 5 || token[0] != 'g') return 0;
+        if (string.IsNullOrEmpty(token) || token.Length < 4 || token[0] != 'g') return 0;
         var c = token.IndexOf('c');
         if (c <= 1 || c == token.Length - 1) return 0;
         return int.TryParse(token.AsSpan(c + 1), out var cls) && cls > 0 ? cls : 0;

@@ -11,6 +11,7 @@ using EvdaNix.Api.Application.Constants;
 using EvdaNix.Api.Application.Dto.Account;
 using EvdaNix.Api.Application.Dto.Armory;
 using EvdaNix.Api.Application.Dto.Auth;
+using EvdaNix.Api.Infrastructure.Persistence;
 using EvdaNix.Api.Presentation.Security;
 
 namespace EvdaNix.Api.Presentation.Controllers;
@@ -28,12 +29,14 @@ public sealed class AccountController : AuthenticatedControllerBase
     private readonly IAuthService _auth;
     private readonly IDashboardService _dashboard;
     private readonly IArmoryService _armory;
+    private readonly IExpansionConnectionFactory _conn;
 
-    public AccountController(IAuthService auth, IDashboardService dashboard, IArmoryService armory)
+    public AccountController(IAuthService auth, IDashboardService dashboard, IArmoryService armory, IExpansionConnectionFactory conn)
     {
         _auth = auth;
         _dashboard = dashboard;
         _armory = armory;
+        _conn = conn;
     }
 
     /// <summary>The account the token was issued to.</summary>
@@ -71,6 +74,7 @@ public sealed class AccountController : AuthenticatedControllerBase
     [ProducesResponseType(typeof(ApiResponse<IReadOnlyList<ArmoryCharacterBriefDto>>), StatusCodes.Status200OK)]
     [ProducesResponseType(typeof(ApiResponse<IReadOnlyList<ArmoryCharacterBriefDto>>), StatusCodes.Status401Unauthorized)]
     [ProducesResponseType(typeof(ApiResponse<IReadOnlyList<ArmoryCharacterBriefDto>>), StatusCodes.Status404NotFound)]
+    [ProducesResponseType(typeof(ApiResponse<IReadOnlyList<ArmoryCharacterBriefDto>>), StatusCodes.Status503ServiceUnavailable)]
     public async Task<IActionResult> Characters(string expansion, CancellationToken ct)
     {
         if (!TryGetAccountId<IReadOnlyList<ArmoryCharacterBriefDto>>(out var accountId, out var failure))
@@ -79,19 +83,25 @@ public sealed class AccountController : AuthenticatedControllerBase
         if (!ExpansionKindExtensions.TryParseSlug(expansion, out var kind))
             return Map(Result.Fail<IReadOnlyList<ArmoryCharacterBriefDto>>("EXPANSION_INVALID",
                 $"Unknown expansion '{expansion}'. Valid values: tbc, wotlk, cata, mop, legion."));
+        if (!_conn.EnabledExpansions.Contains(kind))
+            return Map(Result.Fail<IReadOnlyList<ArmoryCharacterBriefDto>>("EXPANSION_DISABLED",
+                $"Expansion '{kind.ToUrlSlug()}' has no database configured on this server."));
 
         return Map(await _armory.GetAccountCharactersAsync(kind, accountId, ct).ConfigureAwait(false));
     }
 
-    /// <summary>A failure is 404 for an unknown account or expansion, else 400.</summary>
+    /// <summary>A failure is 404 for an unknown account or expansion, 503 for a disabled one, else 400.</summary>
     private IActionResult Map<T>(Result<T> r)
     {
         if (r.IsSuccess)
             return Ok(ApiResponse<T>.Ok(r.Value!));
 
-        var status = r.Code is "ACCOUNT_NOT_FOUND" or "EXPANSION_INVALID"
-            ? StatusCodes.Status404NotFound
-            : StatusCodes.Status400BadRequest;
+        var status = r.Code switch
+        {
+            "ACCOUNT_NOT_FOUND" or "EXPANSION_INVALID" => StatusCodes.Status404NotFound,
+            "EXPANSION_DISABLED" => StatusCodes.Status503ServiceUnavailable,
+            _ => StatusCodes.Status400BadRequest,
+        };
         return StatusCode(status, ApiResponse<T>.Fail(status, r.Code ?? "ACCOUNT_ERROR", r.Error ?? "The account could not be read."));
     }
 }
