@@ -8,8 +8,16 @@ root="$(cd "$(dirname "$0")/.." && pwd)"
 "$root/stubs/db/start.sh"
 mkdir -p "$root/.stubs"
 python3 "$root/stubs/dbc/make_dbc.py" >/dev/null
-pkill -f "stubs/soap/soap_server.py" 2>/dev/null || true
-nohup python3 "$root/stubs/soap/soap_server.py" --port 7878 --log "$root/.stubs/soap-commands.log" >/dev/null 2>&1 &
-nohup python3 "$root/stubs/zarinpal/zarinpal_server.py" --port 7879 >/dev/null 2>&1 &
+# Each stand-in's pid is kept under .stubs/, so a second run ends only the one this checkout started.
+restart() {
+  local pidfile="$root/.stubs/$1.pid" pid; shift
+  if [ -f "$pidfile" ] && pid="$(cat "$pidfile")" && kill "$pid" 2>/dev/null; then
+    while kill -0 "$pid" 2>/dev/null; do sleep 0.1; done
+  fi
+  nohup python3 "$@" >/dev/null 2>&1 &
+  echo $! >"$pidfile"
+}
+restart soap "$root/stubs/soap/soap_server.py" --port 7878 --log "$root/.stubs/soap-commands.log"
+restart zarinpal "$root/stubs/zarinpal/zarinpal_server.py" --port 7879
 cd "$root/src"
 exec dotnet run --urls "${URLS:-http://127.0.0.1:5080}"

@@ -1,6 +1,9 @@
 using System.Net;
+using Dapper;
+using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.Extensions.Options;
+using MySqlConnector;
 using EvdaNix.Api.Application.Abstractions.Persistence;
 using EvdaNix.Api.Application.Configuration;
 using EvdaNix.Api.Infrastructure.Auth;
@@ -30,10 +33,34 @@ public sealed class AuthTests
 
         (status, _) = await PostAsync("/api/auth/register", new { username = "Other", email = " ", password = "pw" });
         Assert.Equal(HttpStatusCode.BadRequest, status);
+        (status, _) = await PostAsync("/api/auth/register", new { username = new string('a', 33), email = "long@example.org", password = "pw" });
+        Assert.Equal(HttpStatusCode.BadRequest, status);
+        Assert.Equal(0, await ScalarAsync<long>("SELECT COUNT(*) FROM battlenet_accounts WHERE email = 'long@example.org'"));
 
         (status, body) = await PostAsync("/api/auth/register", new { username = "NEWBIE", email = "x@example.org", password = "pw" });
         Assert.Equal(HttpStatusCode.Conflict, status);
         Assert.Equal("AUTH_ACCOUNT_TAKEN", body.GetProperty("code").GetString());
+    }
+
+    [Fact]
+    public async Task StoresAnIPv4CallerOnADualStackSocketInItsPlainForm()
+    {
+        var context = await _api.Server.SendAsync(c =>
+        {
+            c.Request.Method = "POST";
+            c.Request.Path = "/api/auth/register";
+            c.Request.ContentType = "application/json";
+            c.Request.Body = new MemoryStream("""{"username":"Mapped","email":"mapped@example.org","password":"pw"}"""u8.ToArray());
+            c.Connection.RemoteIpAddress = IPAddress.Parse("::ffff:127.0.0.1");
+        });
+        Assert.Equal(StatusCodes.Status200OK, context.Response.StatusCode);
+        Assert.Equal("127.0.0.1", await ScalarAsync<string>("SELECT last_ip FROM account WHERE username = 'Mapped'"));
+    }
+
+    private static async Task<T> ScalarAsync<T>(string sql)
+    {
+        await using var conn = new MySqlConnection(ApiFixture.Connection("auth"));
+        return (await conn.ExecuteScalarAsync<T>(sql))!;
     }
 
     [Fact]

@@ -207,22 +207,26 @@ public sealed class ShopTests
     }
 
     [Fact]
-    public async Task PurchaseRefusesWithoutFundsOwnershipOfflineOrProduct()
+    public async Task PurchaseRefusesWithoutFundsOwnershipOfflineProductOrAFreeName()
     {
-        var client = _api.CreateClient();
+        using var direct = _api.WithWebHostBuilder(b => b.UseSetting("EvdaNix:Expansions:CATA:Soap:Enabled", "false"));
+        var client = direct.CreateClient();
         foreach (var (token, product, guid, status, code) in new[]
         {
             (_strangerToken, 1, 4, HttpStatusCode.PaymentRequired, "SHOP_INSUFFICIENT_FUNDS"),
             (_token, 1, 4, HttpStatusCode.Forbidden, "SHOP_CHARACTER_NOT_OWNED"),
             (_token, 4, 3, HttpStatusCode.Conflict, "SHOP_CHARACTER_ONLINE"),
-            (_token, 999, 1, HttpStatusCode.NotFound, "SHOP_PRODUCT_NOT_FOUND"),
+            (_token, 999, 1, HttpStatusCode.BadRequest, "SHOP_PRODUCT_UNAVAILABLE"),
+            // A direct rename onto another character's name changes nothing: the delivery fails and is refunded.
+            (_token, 6, 1, HttpStatusCode.InternalServerError, "SHOP_DELIVERY_FAILED"),
         })
         {
-            var (actual, body) = await BuyAsync(client, token, new { expansion = Cata, productId = product, characterGuid = guid });
+            var (actual, body) = await BuyAsync(client, token, new { expansion = Cata, productId = product, characterGuid = guid, newName = "Garrosh" });
             Assert.Equal((status, code), (actual, body.GetProperty("code").GetString()));
         }
         Assert.Equal(5000, await BalanceAsync());
-        Assert.Equal(0, await ScalarAsync<long>("auth", "SELECT COUNT(*) FROM store_history WHERE account = @_id", new { _id }));
+        Assert.Equal(1, await ScalarAsync<long>("cata_characters", "SELECT COUNT(*) FROM characters WHERE name = 'Garrosh'"));
+        Assert.Equal(2, await ScalarAsync<int>("auth", "SELECT `status` FROM store_history WHERE account = @_id", new { _id }));
     }
 
     [Fact]

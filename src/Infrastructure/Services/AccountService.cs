@@ -32,7 +32,10 @@ public sealed class AccountService(
     public Task<Result<AccountOperationResultDto>> RenameCharacterAsync(CharacterRenameRequest request, CancellationToken ct = default)
         => IsName(request.NewName, 12, spaces: false)
             ? OnCharacterAsync(request, "rename", name => $".character rename {name} {request.NewName}",
-                "UPDATE `characters` SET `name` = @NewName WHERE `guid` = @Guid", new { request.NewName }, true, ct)
+                """
+                UPDATE `characters` c LEFT JOIN `characters` taken ON taken.`name` = @NewName
+                   SET c.`name` = @NewName WHERE c.`guid` = @Guid AND taken.`guid` IS NULL
+                """, new { request.NewName }, true, ct)
             : Task.FromResult(Result.Fail<AccountOperationResultDto>("NAME_INVALID", $"'{request.NewName}' is not a usable character name."));
 
     public Task<Result<AccountOperationResultDto>> RaceChangeAsync(RaceChangeRequest request, CancellationToken ct = default)

@@ -523,7 +523,7 @@ public sealed class ShopService : IShopService
 
         var product = await _shop.GetProductAsync(request.ProductId, realm.Id, locale, ct);
         if (product is null)
-            return Result.Fail<ShopPurchaseResultDto>(ErrorCodes.ShopProductNotFound, $"Product {request.ProductId} is not on sale on {realm.Name}.");
+            return Result.Fail<ShopPurchaseResultDto>(ErrorCodes.ShopProductUnavailable, $"Product {request.ProductId} is not on sale on {realm.Name}.");
 
         var planResult = await BuildPlanAsync(request, product, ct);
         if (!planResult.IsSuccess) return Result.Fail<ShopPurchaseResultDto>(planResult.Code, planResult.Error);

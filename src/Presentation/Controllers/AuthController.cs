@@ -26,7 +26,10 @@ public sealed class AuthController : ControllerBase
 
     public AuthController(IAuthService auth) => _auth = auth;
 
-    private string? Ip => HttpContext.Connection.RemoteIpAddress?.ToString();
+    // account.last_ip holds an IPv4 address, so an IPv4 caller on a dual-stack socket is stored in its plain form.
+    private string? Ip => HttpContext.Connection.RemoteIpAddress is { } ip
+        ? (ip.IsIPv4MappedToIPv6 ? ip.MapToIPv4() : ip).ToString()
+        : null;
 
     /// <summary>Signs in with a name (or battlenet email) and password.</summary>
     [HttpPost("login")]

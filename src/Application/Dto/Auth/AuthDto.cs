@@ -32,6 +32,7 @@ public sealed class LoginRequest
 public sealed class RegisterRequest
 {
     [Required]
+    [MaxLength(32)] // account.username
     public string Username { get; set; } = string.Empty;
     [Required]
     public string Email { get; set; } = string.Empty;
