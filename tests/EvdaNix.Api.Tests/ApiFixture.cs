@@ -111,6 +111,13 @@ public sealed class ApiFixture : WebApplicationFactory<Program>
         return await Dapper.SqlMapper.ExecuteAsync(conn, sql, args);
     }
 
+    /// <summary>Reads one value from one of the test databases.</summary>
+    public static async Task<T> ScalarAsync<T>(string db, string sql, object? args = null)
+    {
+        await using var conn = new MySqlConnection(Connection(db));
+        return (await Dapper.SqlMapper.ExecuteScalarAsync<T>(conn, sql, args))!;
+    }
+
     private static void CreateDatabase(string db, string layout)
     {
         using (var conn = new MySqlConnection(DbServer))

@@ -1,9 +1,7 @@
 using System.Net;
-using Dapper;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.Extensions.Options;
-using MySqlConnector;
 using EvdaNix.Api.Application.Abstractions.Persistence;
 using EvdaNix.Api.Application.Configuration;
 using EvdaNix.Api.Infrastructure.Auth;
@@ -35,7 +33,7 @@ public sealed class AuthTests
         Assert.Equal(HttpStatusCode.BadRequest, status);
         (status, _) = await PostAsync("/api/auth/register", new { username = new string('a', 33), email = "long@example.org", password = "pw" });
         Assert.Equal(HttpStatusCode.BadRequest, status);
-        Assert.Equal(0, await ScalarAsync<long>("SELECT COUNT(*) FROM battlenet_accounts WHERE email = 'long@example.org'"));
+        Assert.Equal(0, await ApiFixture.ScalarAsync<long>("auth", "SELECT COUNT(*) FROM battlenet_accounts WHERE email = 'long@example.org'"));
 
         (status, body) = await PostAsync("/api/auth/register", new { username = "NEWBIE", email = "x@example.org", password = "pw" });
         Assert.Equal(HttpStatusCode.Conflict, status);
@@ -54,13 +52,7 @@ public sealed class AuthTests
             c.Connection.RemoteIpAddress = IPAddress.Parse("::ffff:127.0.0.1");
         });
         Assert.Equal(StatusCodes.Status200OK, context.Response.StatusCode);
-        Assert.Equal("127.0.0.1", await ScalarAsync<string>("SELECT last_ip FROM account WHERE username = 'Mapped'"));
-    }
-
-    private static async Task<T> ScalarAsync<T>(string sql)
-    {
-        await using var conn = new MySqlConnection(ApiFixture.Connection("auth"));
-        return (await conn.ExecuteScalarAsync<T>(sql))!;
+        Assert.Equal("127.0.0.1", await ApiFixture.ScalarAsync<string>("auth", "SELECT last_ip FROM account WHERE username = 'Mapped'"));
     }
 
     [Fact]

@@ -1,10 +1,8 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
-using Dapper;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
-using MySqlConnector;
 
 namespace EvdaNix.Api.Tests;
 
@@ -72,12 +70,6 @@ public sealed class ShopTests
             """);
     }
 
-    private static async Task<T> ScalarAsync<T>(string db, string sql, object? args = null)
-    {
-        await using var conn = new MySqlConnection(ApiFixture.Connection(db));
-        return (await conn.ExecuteScalarAsync<T>(sql, args))!;
-    }
-
     private static async Task<(HttpStatusCode Status, JsonElement Body)> BuyAsync(HttpClient client, string token, object body)
     {
         using var request = new HttpRequestMessage(HttpMethod.Post, "/api/shop/purchase") { Content = JsonContent.Create(body) };
@@ -89,7 +81,7 @@ public sealed class ShopTests
     private Task<(HttpStatusCode Status, JsonElement Body)> BuyAsync(int product, int guid, int quantity = 1) =>
         BuyAsync(_api.CreateClient(), _token, new { expansion = Cata, productId = product, characterGuid = guid, quantity });
 
-    private Task<int> BalanceAsync() => ScalarAsync<int>("auth",
+    private Task<int> BalanceAsync() => ApiFixture.ScalarAsync<int>("auth",
         "SELECT b.balans FROM battlenet_accounts b JOIN account a ON a.battlenet_account = b.id WHERE a.id = @_id", new { _id });
 
     private static string[] Names(JsonElement items) => items.EnumerateArray().Select(i => i.GetProperty("name").GetString()!).ToArray();
@@ -176,9 +168,9 @@ public sealed class ShopTests
         }
 
         Assert.Equal(balance, await BalanceAsync());
-        Assert.Equal(11, await ScalarAsync<long>("auth", "SELECT COUNT(*) FROM wallet_transactions WHERE account = @_id AND reason = 'purchase' AND direction = 'debit'", new { _id }));
-        Assert.Equal(11, await ScalarAsync<long>("auth", "SELECT COUNT(*) FROM store_history WHERE account = @_id AND `status` = 1", new { _id }));
-        Assert.Equal(11, await ScalarAsync<long>("auth", "SELECT COUNT(*) FROM store_purchase_history WHERE account = @_id", new { _id }));
+        Assert.Equal(11, await ApiFixture.ScalarAsync<long>("auth", "SELECT COUNT(*) FROM wallet_transactions WHERE account = @_id AND reason = 'purchase' AND direction = 'debit'", new { _id }));
+        Assert.Equal(11, await ApiFixture.ScalarAsync<long>("auth", "SELECT COUNT(*) FROM store_history WHERE account = @_id AND `status` = 1", new { _id }));
+        Assert.Equal(11, await ApiFixture.ScalarAsync<long>("auth", "SELECT COUNT(*) FROM store_purchase_history WHERE account = @_id", new { _id }));
 
         if (soap)
         {
@@ -190,19 +182,19 @@ public sealed class ShopTests
                 "/cata .send items Varian \"EvdaNix Store\" \"Thank you for your purchase. Enjoy!\" 50003:1 50004:1",
                 "/cata .character level Varian 85", "/cata .guild rename \"Lions\" \"Lion Guard\"", "/cata .character rename Varian Anduin",
             ], File.ReadAllLines(_api.SoapLog).Skip(logged));
-            Assert.Equal(0, await ScalarAsync<long>("cata_characters", "SELECT COUNT(*) FROM mail"));
+            Assert.Equal(0, await ApiFixture.ScalarAsync<long>("cata_characters", "SELECT COUNT(*) FROM mail"));
         }
         else
         {
             Assert.Equal(logged, File.ReadAllLines(_api.SoapLog).Length);
-            Assert.Equal("Anduin 85 200 1519", await ScalarAsync<string>("cata_characters", "SELECT CONCAT_WS(' ', name, level, at_login, zone) FROM characters WHERE guid = 1"));
-            Assert.Equal("1:0 0:10000000 1:0", await ScalarAsync<string>("cata_characters", "SELECT GROUP_CONCAT(CONCAT(has_items, ':', money) ORDER BY id SEPARATOR ' ') FROM mail WHERE receiver = 1"));
-            Assert.Equal("1 50000, 3 50003, 3 50004", await ScalarAsync<string>("cata_characters",
+            Assert.Equal("Anduin 85 200 1519", await ApiFixture.ScalarAsync<string>("cata_characters", "SELECT CONCAT_WS(' ', name, level, at_login, zone) FROM characters WHERE guid = 1"));
+            Assert.Equal("1:0 0:10000000 1:0", await ApiFixture.ScalarAsync<string>("cata_characters", "SELECT GROUP_CONCAT(CONCAT(has_items, ':', money) ORDER BY id SEPARATOR ' ') FROM mail WHERE receiver = 1"));
+            Assert.Equal("1 50000, 3 50003, 3 50004", await ApiFixture.ScalarAsync<string>("cata_characters",
                 "SELECT GROUP_CONCAT(CONCAT(m.mail_id, ' ', i.itemEntry) ORDER BY i.guid SEPARATOR ', ') FROM mail_items m JOIN item_instance i ON i.guid = m.item_guid WHERE i.owner_guid = 1"));
-            Assert.Equal("Lion Guard", await ScalarAsync<string>("cata_characters", "SELECT name FROM guild WHERE guildid = 1"));
+            Assert.Equal("Lion Guard", await ApiFixture.ScalarAsync<string>("cata_characters", "SELECT name FROM guild WHERE guildid = 1"));
         }
         // A profession is always written directly: the console has no command for another character's skill.
-        Assert.Equal("171 450 2259", await ScalarAsync<string>("cata_characters",
+        Assert.Equal("171 450 2259", await ApiFixture.ScalarAsync<string>("cata_characters",
             "SELECT CONCAT_WS(' ', s.skill, s.value, p.spell) FROM character_skills s JOIN character_spell p ON p.guid = s.guid WHERE s.guid = 1"));
     }
 
@@ -225,8 +217,8 @@ public sealed class ShopTests
             Assert.Equal((status, code), (actual, body.GetProperty("code").GetString()));
         }
         Assert.Equal(5000, await BalanceAsync());
-        Assert.Equal(1, await ScalarAsync<long>("cata_characters", "SELECT COUNT(*) FROM characters WHERE name = 'Garrosh'"));
-        Assert.Equal(2, await ScalarAsync<int>("auth", "SELECT `status` FROM store_history WHERE account = @_id", new { _id }));
+        Assert.Equal(1, await ApiFixture.ScalarAsync<long>("cata_characters", "SELECT COUNT(*) FROM characters WHERE name = 'Garrosh'"));
+        Assert.Equal(2, await ApiFixture.ScalarAsync<int>("auth", "SELECT `status` FROM store_history WHERE account = @_id", new { _id }));
     }
 
     [Fact]
@@ -258,9 +250,9 @@ public sealed class ShopTests
         Assert.Equal((HttpStatusCode.InternalServerError, "SHOP_DELIVERY_FAILED"), (status, body.GetProperty("code").GetString()));
         Assert.Equal(refund, body.GetProperty("message").GetString()!.EndsWith("Your Pars Coin has been returned."));
         Assert.Equal(refund ? 5000 : 4995, await BalanceAsync());
-        Assert.Equal(refund ? "debit purchase,credit refund" : "debit purchase", await ScalarAsync<string>("auth",
+        Assert.Equal(refund ? "debit purchase,credit refund" : "debit purchase", await ApiFixture.ScalarAsync<string>("auth",
             "SELECT GROUP_CONCAT(CONCAT(direction, ' ', reason) ORDER BY id) FROM wallet_transactions WHERE account = @_id", new { _id }));
-        Assert.Equal(2, await ScalarAsync<int>("auth", "SELECT `status` FROM store_history WHERE account = @_id", new { _id }));
+        Assert.Equal(2, await ApiFixture.ScalarAsync<int>("auth", "SELECT `status` FROM store_history WHERE account = @_id", new { _id }));
     }
 
     [Fact]
