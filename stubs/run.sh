@@ -14,8 +14,8 @@ restart() {
   if [ -f "$pidfile" ] && pid="$(cat "$pidfile")" && kill "$pid" 2>/dev/null; then
     while kill -0 "$pid" 2>/dev/null; do sleep 0.1; done
   fi
-  nohup python3 "$@" >/dev/null 2>&1 &
-  echo $! >"$pidfile"
+  # From a subshell, so the API this script becomes (which never reaps it) is not its parent.
+  (nohup python3 "$@" >/dev/null 2>&1 & echo $! >"$pidfile")
 }
 restart soap "$root/stubs/soap/soap_server.py" --port 7878 --log "$root/.stubs/soap-commands.log"
 restart zarinpal "$root/stubs/zarinpal/zarinpal_server.py" --port 7879
