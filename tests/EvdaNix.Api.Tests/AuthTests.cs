@@ -1,4 +1,5 @@
 using System.Net;
+using System.Net.Http.Json;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.Extensions.Options;
@@ -67,6 +68,11 @@ public sealed class AuthTests
         (status, body) = await PostAsync("/api/auth/login", new { username = "loginuser", password = "wrong" });
         Assert.Equal(HttpStatusCode.Unauthorized, status);
         Assert.Equal("AUTH_INVALID_CREDENTIALS", body.GetProperty("code").GetString());
+
+        // The default expansion (WotLK) without an auth string signs in through another expansion's.
+        using var noAuth = _api.WithWebHostBuilder(b => b.UseSetting("EvdaNix:Connections:WOTLK:Auth", ""));
+        using var reply = await noAuth.CreateClient().PostAsJsonAsync("/api/auth/login", new { username = "loginuser", password = "right" });
+        Assert.Equal(HttpStatusCode.OK, reply.StatusCode);
     }
 
     // Password columns computed outside the code under test (Python hashlib and pow).

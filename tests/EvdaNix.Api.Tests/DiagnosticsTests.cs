@@ -4,11 +4,18 @@ using System.Text.Json;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.Extensions.Options;
+using EvdaNix.Api.Application.Abstractions.Dbc;
+using EvdaNix.Api.Application.Abstractions.Dbc.Records;
 using EvdaNix.Api.Application.Configuration;
 using EvdaNix.Api.Application.Constants;
 using EvdaNix.Api.Infrastructure.Dbc;
 using EvdaNix.Api.Infrastructure.Dbc.Engine;
 using EvdaNix.Api.Infrastructure.Dbc.Providers;
+using EvdaNix.Api.Infrastructure.Dbc.Schemas.CATA;
+using EvdaNix.Api.Infrastructure.Dbc.Schemas.LEGION;
+using EvdaNix.Api.Infrastructure.Dbc.Schemas.MOP;
+using EvdaNix.Api.Infrastructure.Dbc.Schemas.TBC;
+using EvdaNix.Api.Infrastructure.Dbc.Schemas.WOTLK;
 
 namespace EvdaNix.Api.Tests;
 
@@ -97,6 +104,25 @@ public sealed class DiagnosticsTests
 
         File.WriteAllText(path, "not client data");
         Assert.Throws<InvalidDataException>(() => DbcReader.Read(path));
+        File.Delete(path);
+    }
+
+    [Fact]
+    public void EnchantmentsNameTheirSpellAndLegionAreasTheirFlags()
+    {
+        var path = Path.GetTempFileName();
+        // Id, charges, three effects, three minimum and three maximum amounts, then three spell arguments.
+        DbcFiles.Write(path, [701, 0, 5, 0, 0, 10, 0, 0, 10, 0, 0, 3001]);
+        var row = DbcReader.Read(path)[0];
+        foreach (var schema in new DbcSchemaBase<ItemEnchantmentRecord>[] { new TbcEnchantmentSchema(), new WotlkEnchantmentSchema(), new CataEnchantmentSchema() })
+            Assert.Equal((3001, 10), (schema.ProjectTyped(row).EffectSpellId, schema.ProjectTyped(row).EffectAmount));
+        // MoP's file has no maximum amounts, so the spell arguments follow the minimums.
+        DbcFiles.Write(path, [701, 0, 5, 0, 0, 10, 0, 0, 3001]);
+        var mop = new MopEnchantmentSchema().ProjectTyped(DbcReader.Read(path)[0]);
+        Assert.Equal((3001, 10), (mop.EffectSpellId, mop.EffectAmount));
+        DbcFiles.Write(path, [12, 0, 0, 7, 64]);
+        var area = new LegionAreaTableSchema().ProjectTyped(DbcReader.Read(path)[0]);
+        Assert.Equal((7, 64), (area.AreaBit, area.Flags));
         File.Delete(path);
     }
 

@@ -256,6 +256,18 @@ public sealed class ShopTests
     }
 
     [Fact]
+    public async Task ConcurrentDirectMailPurchasesAllArriveEachWithTheBalanceItLeft()
+    {
+        using var direct = _api.WithWebHostBuilder(b => b.UseSetting("EvdaNix:Expansions:CATA:Soap:Enabled", "false"));
+        var client = direct.CreateClient();
+        var replies = await Task.WhenAll(Enumerable.Range(0, 8).Select(_ => BuyAsync(client, _token, new { expansion = Cata, productId = 1, characterGuid = 1 })));
+        Assert.All(replies, r => Assert.True(r.Status == HttpStatusCode.OK, r.Body.ToString()));
+        Assert.Equal(8, await ApiFixture.ScalarAsync<long>("cata_characters", "SELECT COUNT(DISTINCT mail_id) FROM mail_items"));
+        Assert.Equal(Enumerable.Range(1, 8).Select(i => (5000 - 5 * i + 5, 5000 - 5 * i)), replies.Select(r =>
+            (r.Body.GetProperty("data").GetProperty("balanceBefore").GetInt32(), r.Body.GetProperty("data").GetProperty("balanceAfter").GetInt32())).OrderDescending());
+    }
+
+    [Fact]
     public async Task HistoryIsPagedNewestFirst()
     {
         foreach (var product in new[] { 1, 3, 9 }) Assert.Equal(HttpStatusCode.OK, (await BuyAsync(product, 1)).Status);

@@ -78,6 +78,17 @@ public sealed class WalletTests
     }
 
     [Fact]
+    public async Task ConcurrentCreditsEachRecordTheBalanceTheyLeft()
+    {
+        var (_, id) = await _api.SignInAsync("creditracer");
+        await SetBalanceAsync(id, 0);
+        using var scope = _api.Services.CreateScope();
+        var wallets = scope.ServiceProvider.GetRequiredService<IWalletService>();
+        var moves = await Task.WhenAll(Enumerable.Range(0, 8).Select(_ => wallets.CreditAsync(id, 10, "gift", "g", "race", false)));
+        Assert.Equal(Enumerable.Range(1, 8).Select(i => (10 * i - 10, 10 * i)), moves.Select(m => (m.Value!.BalanceBefore, m.Value.BalanceAfter)).Order());
+    }
+
+    [Fact]
     public async Task InitiateStoresAnOrderAndReturnsThePayAddress()
     {
         var (token, id) = await _api.SignInAsync("payer");

@@ -81,7 +81,7 @@ public static class WowGameTables
             98 or 109 or 111 or 113 or 115 or 137 or 138 or 139 or 140 or 141
                 or 313 or 315 or 673 or 759 or 791 or 792 or 905 => "language",
             43 or 44 or 45 or 46 or 54 or 55 or 118 or 136 or 160 or 172
-                or 173 or 176 or 226 or 228 or 229 or 473 or 633 => "weapon",
+                or 173 or 176 or 226 or 228 or 229 or 473 => "weapon",
             95 or 293 or 413 or 414 or 415 or 433 => "armor",
             _ => "other"
         };

@@ -40,6 +40,12 @@ public sealed class DirectDbMailService : IShopMailDelivery
     /// </summary>
     private const long MaxMoneyCopper = 2_000_000_000L;
 
+    /// <summary>
+    /// Ids are the tables' MAX plus one, so deliveries take turns from that read to the commit;
+    /// two at once would pick the same ids and one insert would fail.
+    /// </summary>
+    private static readonly SemaphoreSlim IdTurn = new(1, 1);
+
     private readonly IExpansionConnectionFactory _conn;
     private readonly EvdaNixOptions _options;
     private readonly ILogger<DirectDbMailService> _log;
@@ -87,6 +93,7 @@ public sealed class DirectDbMailService : IShopMailDelivery
 
         try
         {
+            using var turn = await TakeIdTurnAsync(ct).ConfigureAwait(false);
             await using var conn = await _conn.OpenAsync(ExpansionDatabase.Characters, expansion, ct).ConfigureAwait(false);
             await using var tx = await conn.BeginTransactionAsync(ct).ConfigureAwait(false);
             var (now, expire) = MailTimes();
@@ -141,6 +148,7 @@ public sealed class DirectDbMailService : IShopMailDelivery
 
         try
         {
+            using var turn = await TakeIdTurnAsync(ct).ConfigureAwait(false);
             await using var conn = await _conn.OpenAsync(ExpansionDatabase.Characters, expansion, ct).ConfigureAwait(false);
             await using var tx = await conn.BeginTransactionAsync(ct).ConfigureAwait(false);
             var (now, expire) = MailTimes();
@@ -158,6 +166,18 @@ public sealed class DirectDbMailService : IShopMailDelivery
             _log.LogError(ex, "Direct mailbox money delivery failed for {Expansion} guid {Guid}.", expansion, receiverGuid);
             return Result.Fail<int>("SOAP_FAILED", "Direct mailbox delivery failed.");
         }
+    }
+
+    // Waits for this delivery's turn; disposing the result (after the commit) ends it.
+    private static async Task<IDisposable> TakeIdTurnAsync(CancellationToken ct)
+    {
+        await IdTurn.WaitAsync(ct).ConfigureAwait(false);
+        return new IdTurnRelease();
+    }
+
+    private sealed class IdTurnRelease : IDisposable
+    {
+        public void Dispose() => IdTurn.Release();
     }
 
     // The next item guid is the current maximum plus the configured gap (at least 1).

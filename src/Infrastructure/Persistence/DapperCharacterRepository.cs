@@ -546,6 +546,10 @@ public sealed class DapperCharacterRepository : ICharacterRepository
     public async Task<PagedResult<CharacterAchievementLeader>> GetAchievementLeadersAsync(
         ExpansionKind expansion, PageRequest page, CancellationToken ct = default)
     {
+        // Builds without the table get an empty page, as GetAchievementsAsync does.
+        if (!ExpansionSchema.For(expansion).HasCharacterAchievement)
+            return new PagedResult<CharacterAchievementLeader> { Page = page.NormalizedPage, PageSize = page.NormalizedPageSize };
+
         // Only Take and Skip are bound; the count statement below needs no parameters.
         var parameters = new DynamicParameters();
         parameters.Add("Take", page.NormalizedPageSize);
@@ -588,8 +592,7 @@ public sealed class DapperCharacterRepository : ICharacterRepository
             new CommandDefinition(sql, parameters, cancellationToken: ct)).ConfigureAwait(false))
             .Cast<IDictionary<string, object?>>();
 
-        // Leaders carry only the grouped columns, not a full CharacterRecord. Unlike
-        // GetAchievementsAsync, no schema flag is checked before these queries run.
+        // Leaders carry only the grouped columns, not a full CharacterRecord.
         return new PagedResult<CharacterAchievementLeader>
         {
             Items = rows.Select(r => new CharacterAchievementLeader(

@@ -1,4 +1,5 @@
 using Dapper;
+using MySqlConnector;
 using EvdaNix.Api.Application.Abstractions.Persistence;
 using EvdaNix.Api.Application.Common;
 
@@ -90,14 +91,15 @@ public sealed class DapperWalletRepository : IWalletRepository
     // ---------------------------------------------------------- balance moves
 
     /// <inheritdoc />
-    public async Task<bool> TryDebitAsync(int battlenetAccountId, int amount, CancellationToken ct = default)
+    public async Task<int?> TryDebitAsync(int battlenetAccountId, int amount, CancellationToken ct = default)
     {
         if (amount <= 0)
         {
-            return false;
+            return null;
         }
 
         await using var auth = await _conn.OpenAuthAsync(ct);
+        await using var tx = await auth.BeginTransactionAsync(ct);
 
         // The WHERE clause is the whole concurrency story: the UPDATE only
         // applies if the balance still covers the amount *at write time*, so
@@ -111,13 +113,13 @@ public sealed class DapperWalletRepository : IWalletRepository
             """;
 
         var affected = await auth.ExecuteAsync(
-            new CommandDefinition(sql, new { Id = battlenetAccountId, Amount = amount }, cancellationToken: ct));
+            new CommandDefinition(sql, new { Id = battlenetAccountId, Amount = amount }, tx, cancellationToken: ct));
 
-        return affected > 0;
+        return affected > 0 ? await BalanceLeftAsync(auth, tx, battlenetAccountId, ct) : null;
     }
 
     /// <inheritdoc />
-    public async Task<bool> CreditAsync(
+    public async Task<int?> CreditAsync(
         int battlenetAccountId,
         int amount,
         bool countAsDonation,
@@ -125,10 +127,11 @@ public sealed class DapperWalletRepository : IWalletRepository
     {
         if (amount <= 0)
         {
-            return false;
+            return null;
         }
 
         await using var auth = await _conn.OpenAuthAsync(ct);
+        await using var tx = await auth.BeginTransactionAsync(ct);
 
         // Cap at the client-side ceiling in the same guarded UPDATE so a credit
         // that would push the balance past UINT_MAX is refused atomically
@@ -152,9 +155,22 @@ public sealed class DapperWalletRepository : IWalletRepository
             new CommandDefinition(
                 countAsDonation ? sqlCount : sql,
                 new { Id = battlenetAccountId, Amount = amount, Ceiling = MaxBalance },
+                tx,
                 cancellationToken: ct));
 
-        return affected > 0;
+        return affected > 0 ? await BalanceLeftAsync(auth, tx, battlenetAccountId, ct) : null;
+    }
+
+    /// <summary>
+    /// Reads the balance inside the transaction whose UPDATE still locks the row, so it is the
+    /// balance that change left, and commits. Clamped to int as <see cref="GetBalanceAsync"/> is.
+    /// </summary>
+    private static async Task<int?> BalanceLeftAsync(MySqlConnection auth, MySqlTransaction tx, int battlenetAccountId, CancellationToken ct)
+    {
+        var raw = await auth.ExecuteScalarAsync<long>(new CommandDefinition(
+            "SELECT balans FROM battlenet_accounts WHERE id = @Id", new { Id = battlenetAccountId }, tx, cancellationToken: ct));
+        await tx.CommitAsync(ct);
+        return raw > int.MaxValue ? int.MaxValue : (int)raw;
     }
 
     /// <inheritdoc />

@@ -91,9 +91,9 @@ public sealed class ExpansionConnectionFactory : IExpansionConnectionFactory
     {
         var opts = _options.Value;
 
-        // Prefer configured default with configured connections
+        // Prefer configured default with a configured auth connection
         var fromDefault = opts.Expansions
-            .Where(kv => kv.Value.Default && opts.Connections.ContainsKey(kv.Key))
+            .Where(kv => kv.Value.Default && opts.Connections.TryGetValue(kv.Key, out var cs) && !string.IsNullOrWhiteSpace(cs.Auth))
             .Select(kv => (ExpansionKind?)kv.Key)
             .FirstOrDefault();
 

@@ -253,15 +253,15 @@ public sealed class RankingService : IRankingService
     if (!ok)
       return Result.Fail<CharacterRankingDto>("NOT_SUPPORTED", reason);
 
-    // Every exception, cancellation included, is logged and becomes RANKING_UNREACHABLE, so a
-    // failed read reaches the caller as a Result.
+    // Every exception but the request's own cancellation is logged and becomes RANKING_UNREACHABLE,
+    // so a failed read reaches the caller as a Result; a cancelled request stops here.
     try
     {
       var dto = await BuildCharacterRankingAsync(expansion, m, filter, page, ct)
         .ConfigureAwait(false);
       return Result.Ok(dto);
     }
-    catch (Exception ex)
+    catch (Exception ex) when (!ct.IsCancellationRequested)
     {
       _log.LogError(ex, "Character ranking '{Metric}' failed for {Expansion}.", m.Key, expansion);
       return Result.Fail<CharacterRankingDto>("RANKING_UNREACHABLE",

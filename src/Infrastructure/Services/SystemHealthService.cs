@@ -104,8 +104,8 @@ public sealed class SystemHealthService : ISystemHealthService
                 problems.Add($"{kind.ToUrlSlug()}: the characters database is reachable but has no characters in it.");
         }
 
-        // Fires only when the loop added nothing, that is, no expansion was enabled or wired.
-        if (expansions.Count == 0) problems.Add("No expansion is enabled, so the API has nothing to serve.");
+        // Fires when no listed expansion is enabled, even if disabled ones are wired.
+        if (!expansions.Any(e => e.Enabled)) problems.Add("No expansion is enabled, so the API has nothing to serve.");
 
         var up = DateTimeOffset.UtcNow - StartedAt;
 

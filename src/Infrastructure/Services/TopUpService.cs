@@ -214,8 +214,8 @@ public sealed class TopUpService(
         bool settled = await _wallet.TrySettleOrderAsync(order.Id, "paid", answer.RefId, answer.CardPan, ct);
         if (!settled)
         {
-            // Another caller settled it between our read and our write. Their answer stands.
-            return await AlreadyDecidedAsync(order, ct);
+            // Another caller settled it between our read and our write. Their answer, read afresh, stands.
+            return await AlreadyDecidedAsync(await _wallet.GetOrderByAuthorityAsync(order.Authority, ct) ?? order, ct);
         }
 
         // When the gateway returns no RefId, the authority stands in, so the ledger row and the

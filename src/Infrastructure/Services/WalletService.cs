@@ -3,7 +3,7 @@
  * wallet record to find its BattlenetAccountId, which keys the balance change. Each balance change
  * then writes a ledger row through WriteLedgerAsync and returns a WalletMovement with the before
  * and after balances and the ledger id. Debits depend on the repository's conditional
- * TryDebitAsync. A false result from the repository's credit is reported as an overflow.
+ * TryDebitAsync. A null result from the repository's credit is reported as an overflow.
  */
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
@@ -104,17 +104,17 @@ public sealed class WalletService(
 
         // The balance change is keyed by BattlenetAccountId, not the game account id the caller
         // passed.
-        bool debited = await _wallet.TryDebitAsync(wallet.BattlenetAccountId, amount, ct);
-        if (!debited)
+        int? debited = await _wallet.TryDebitAsync(wallet.BattlenetAccountId, amount, ct);
+        if (debited is null)
         {
             return Result.Fail<WalletMovement>("SHOP_INSUFFICIENT_FUNDS",
                 "The balance changed while the purchase was being processed. Nothing was charged.");
         }
 
-        // The before value is the balance read earlier, and after is derived from it: a balance of
-        // 50 debited by 20 is recorded as 50 to 30.
-        int before = wallet.Balance;
-        int after = before - amount;
+        // The after value is the balance the debit left, and before is derived from it: a debit of
+        // 20 that leaves 30 is recorded as 50 to 30.
+        int after = debited.Value;
+        int before = after + amount;
         long transactionId = await WriteLedgerAsync(wallet, "debit", amount,
             before, after, reason, reference, note, ct);
 
@@ -137,19 +137,19 @@ public sealed class WalletService(
                 "This game account is not linked to a Battle.net account, so it has no wallet.");
         }
 
-        // Here, false from the repository is reported as the balance being unable to hold the
+        // Here, null from the repository is reported as the balance being unable to hold the
         // extra amount.
-        bool added = await _wallet.CreditAsync(wallet.BattlenetAccountId, amount, countAsDonation, ct);
-        if (!added)
+        int? added = await _wallet.CreditAsync(wallet.BattlenetAccountId, amount, countAsDonation, ct);
+        if (added is null)
         {
             return Result.Fail<WalletMovement>("SHOP_BALANCE_OVERFLOW",
                 "The balance cannot hold that much. Contact support.");
         }
 
-        // As with debits, after is derived from the earlier read: 30 credited with 25 is recorded
-        // as 30 to 55.
-        int before = wallet.Balance;
-        int after = before + amount;
+        // As with debits, before is derived from the balance the credit left: 25 credited leaving
+        // 55 is recorded as 30 to 55.
+        int after = added.Value;
+        int before = after - amount;
         long transactionId = await WriteLedgerAsync(wallet, "credit", amount,
             before, after, reason, reference, note, ct);
 

@@ -16,11 +16,11 @@ public interface IWalletRepository
     /// <summary>Returns the authoritative balance from <c>battlenet_accounts</c> (-1 when unknown).</summary>
     Task<int?> GetBalanceAsync(int battlenetAccountId, CancellationToken ct = default);
 
-    /// <summary>Atomically debits the shared balance. False when balance is insufficient.</summary>
-    Task<bool> TryDebitAsync(int battlenetAccountId, int amount, CancellationToken ct = default);
+    /// <summary>Atomically debits the shared balance and returns the balance left. Null when balance is insufficient.</summary>
+    Task<int?> TryDebitAsync(int battlenetAccountId, int amount, CancellationToken ct = default);
 
-    /// <summary>Atomically credits the shared balance; optionally adds to donation_points.</summary>
-    Task<bool> CreditAsync(int battlenetAccountId, int amount, bool countAsDonation, CancellationToken ct = default);
+    /// <summary>Atomically credits the shared balance and returns the balance left, or null when refused; optionally adds to donation_points.</summary>
+    Task<int?> CreditAsync(int battlenetAccountId, int amount, bool countAsDonation, CancellationToken ct = default);
 
     /// <summary>Appends a ledger row and returns its generated id.</summary>
     Task<long> InsertTransactionAsync(WalletLedgerInsert entry, CancellationToken ct = default);

@@ -64,7 +64,7 @@ public sealed class CataEnchantmentSchema : DbcSchemaBase<ItemEnchantmentRecord>
         Id             = raw.GetInt32OrDefault(0, 0),
         Charges        = raw.GetInt32OrDefault(1, 0),
         EffectType     = raw.GetInt32OrDefault(2, 0),
-        EffectSpellId  = raw.GetInt32OrDefault(5, 0),
+        EffectSpellId  = raw.GetInt32OrDefault(11, 0),
         EffectAmount   = raw.GetInt32OrDefault(8, 0),
         Name           = raw.GetStringOrDefault(14, string.Empty),
     };

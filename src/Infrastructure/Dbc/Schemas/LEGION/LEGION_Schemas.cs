@@ -211,7 +211,7 @@ public sealed class LegionAreaTableSchema : DbcSchemaBase<AreaRecord>
         ContinentId      = raw.GetInt32OrDefault(1, 0),
         ParentAreaId     = raw.GetInt32OrDefault(2, 0),
         AreaBit          = raw.GetInt32OrDefault(3, 0),
-        Flags            = raw.GetInt32OrDefault(3, 0),
+        Flags            = raw.GetInt32OrDefault(4, 0),
         ExplorationLevel = 0,
         AreaName         = string.Empty,
     };

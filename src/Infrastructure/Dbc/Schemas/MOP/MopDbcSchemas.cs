@@ -97,8 +97,8 @@ public sealed class MopEnchantmentSchema : DbcSchemaBase<ItemEnchantmentRecord>
         Id = raw.GetInt32OrDefault(0, 0),
         Charges = raw.GetInt32OrDefault(1, 0),
         EffectType = raw.GetInt32OrDefault(2, 0),
-        EffectSpellId = raw.GetInt32OrDefault(5, 0),
-        EffectAmount = raw.GetInt32OrDefault(8, 0),
+        EffectSpellId = raw.GetInt32OrDefault(8, 0),
+        EffectAmount = raw.GetInt32OrDefault(5, 0),
         Name = raw.GetStringOrDefault(11, "")
     };
 }
