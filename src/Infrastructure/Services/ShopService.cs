@@ -196,7 +196,10 @@ public sealed class ShopService : IShopService
     private async Task<Result<PurchasePlan>> BuildPlanAsync(ShopPurchaseRequest request, ShopProductRecord product, CancellationToken ct)
     {
         var maxQuantity = Shop.MaxQuantityPerPurchase <= 0 ? 99 : Shop.MaxQuantityPerPurchase;
-        var quantity = request.Quantity <= 0 ? 1 : request.Quantity;
+        // A service, a profession or a boost whose gear does not scale with the quantity is applied once, so it is sold once.
+        var appliedOnce = (ShopProductType)product.Type is ShopProductType.Service or ShopProductType.Profession
+            || (ShopProductType)product.Type is ShopProductType.LevelBoost or ShopProductType.Bundle && (product.ItemEntry <= 0 || BoostTierFromBonus(product.Bonus) > 0);
+        var quantity = request.Quantity <= 0 || appliedOnce ? 1 : request.Quantity;
         if (quantity > maxQuantity)
             return Result.Fail<PurchasePlan>(ErrorCodes.ShopQuantityInvalid, $"One purchase may not exceed {maxQuantity} units; {quantity} were asked for.");
 
