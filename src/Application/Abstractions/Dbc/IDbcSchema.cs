@@ -1,7 +1,6 @@
 /*
  * Names one DBC file, flags whether it is required, and projects raw rows to objects.
  */
-using EvdaNix.Api.Application.Constants;
 using EvdaNix.Api.Infrastructure.Dbc.Engine;
 
 namespace EvdaNix.Api.Application.Abstractions.Dbc;

@@ -10,8 +10,7 @@ namespace EvdaNix.Api.Application.Abstractions.Persistence;
 ///
 /// Stays in the Application layer because every concrete database
 /// provider produces this same shape and every consumer (mapper,
-/// validator, service) reads it. Lives in its own file per the
-/// one-public-type-per-file rule.
+/// validator, service) reads it.
 /// </summary>
 public sealed class CharacterRecord
 {

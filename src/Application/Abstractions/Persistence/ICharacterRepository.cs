@@ -186,7 +186,7 @@ public interface ICharacterRepository
     /// <summary>
     /// Returns every saved gear set for a character. Items are referenced by GUID because
     /// <c>character_equipmentsets</c> stores item GUIDs (not entries) — see
-    /// <see cref="CharacterEquipmentSet.ItemGuids"/>.
+    /// <see cref="CharacterEquipmentSet.Items"/>.
     /// </summary>
     Task<IReadOnlyList<CharacterEquipmentSet>> GetEquipmentSetsAsync(
         ExpansionKind expansion,
@@ -208,10 +208,10 @@ public interface ICharacterRepository
     /// </summary>
     Task<CharacterHonorRecord?> GetHonorAsync(ExpansionKind expansion, ulong guid, CancellationToken ct = default);
 
-    /// <summary>Cataclysm-only. Returns an empty list on other expansions.</summary>
+    /// <summary>Legion-only. Returns an empty list on other expansions.</summary>
     Task<IReadOnlyList<CharacterArtifactRecord>> GetArtifactsAsync(ExpansionKind expansion, ulong guid, CancellationToken ct = default);
 
-    /// <summary>Burning Crusade-only. PvP talents, spec-agnostic. Empty on other expansions.</summary>
+    /// <summary>Legion-only. PvP talents, spec-agnostic. Empty on other expansions.</summary>
     Task<IReadOnlyList<CharacterTalentEntry>> GetPvpTalentsAsync(ExpansionKind expansion, ulong guid, CancellationToken ct = default);
 
     /// <summary>

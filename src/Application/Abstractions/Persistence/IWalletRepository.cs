@@ -13,7 +13,7 @@ public interface IWalletRepository
     /// <summary>Returns the stored balance/donation row, or null when the account has never transacted.</summary>
     Task<WalletRecord?> GetWalletAsync(int accountId, CancellationToken ct = default);
 
-    /// <summary>Returns the authoritative balance from <c>battlenet_accounts</c> (-1 when unknown).</summary>
+    /// <summary>Returns the authoritative balance from <c>battlenet_accounts</c> (null when unknown).</summary>
     Task<int?> GetBalanceAsync(int battlenetAccountId, CancellationToken ct = default);
 
     /// <summary>Atomically debits the shared balance and returns the balance left. Null when balance is insufficient.</summary>

@@ -5,7 +5,7 @@
 namespace EvdaNix.Api.Application.Abstractions.Services;
 
 /// <summary>
-/// Structured error codes surfaced by <see cref="Commands.GameCommandService"/> so the
+/// Structured error codes surfaced by <see cref="IGameCommandService"/> so the
 /// in-game addon can translate each failure into a localizable WoW message. Never carries
 /// server internals (host/port/user) — unlike the generic <c>BAD_GATEWAY</c> it replaces.
 /// </summary>

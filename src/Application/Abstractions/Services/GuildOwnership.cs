@@ -2,8 +2,6 @@
  * Declares an immutable record that pairs a guild, tied to an expansion, with its leader's
  * character guid and the leader's account id.
  */
-using System.Security.Cryptography;
-using EvdaNix.Api.Application.Abstractions.Persistence;
 using EvdaNix.Api.Application.Constants;
 
 namespace EvdaNix.Api.Application.Abstractions.Services;

@@ -2,9 +2,6 @@
  * Declares two immutable results: a ticket pairing an authority string with a payment URL, and a
  * verification outcome.
  */
-using System.Security.Cryptography;
-using EvdaNix.Api.Application.Abstractions.Persistence;
-using EvdaNix.Api.Application.Constants;
 
 namespace EvdaNix.Api.Application.Abstractions.Services;
 

@@ -2,8 +2,6 @@
  * Declares a catalog query of filters, search, sort and paging whose init-only properties take the
  * defaults below when a caller leaves them unset.
  */
-using System.Text.Json;
-using Dapper;
 using EvdaNix.Api.Application.Constants;
 
 namespace EvdaNix.Api.Application.Abstractions.Services;
