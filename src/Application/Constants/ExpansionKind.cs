@@ -21,5 +21,5 @@ public enum ExpansionKind
     WotLK = WOTLK,
     Cataclysm = CATA,
     MoP = MOP,
-    MoP500 = LEGION
+    Legion = LEGION
 }

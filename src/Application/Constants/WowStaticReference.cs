@@ -27,7 +27,7 @@ public static class WowStaticReference
         [9]  = new(9,  "Warlock",       "WARLOCK",      "#9482C9", 0, "Mana",          (int)ExpansionKind.Era),
         [10] = new(10, "Monk",          "MONK",         "#00FF96", 3, "Energy",        (int)ExpansionKind.MoP),
         [11] = new(11, "Druid",         "DRUID",        "#FF7D0A", 0, "Mana",          (int)ExpansionKind.Era),
-        [12] = new(12, "Demon Hunter",  "DEMONHUNTER",  "#A330C9", 17, "Fury",          (int)ExpansionKind.MoP500),
+        [12] = new(12, "Demon Hunter",  "DEMONHUNTER",  "#A330C9", 17, "Fury",          (int)ExpansionKind.Legion),
     };
 
     /// <summary>Race IDs with their team (0 = Horde, 1 = Alliance, 2 = Neutral) and faction.</summary>
@@ -48,12 +48,12 @@ public static class WowStaticReference
         [24] = new(24, "Pandaren",    "Pandaren",    2, "Neutral",  (int)ExpansionKind.MoP),
         [25] = new(25, "Pandaren",    "Pandaren",    1, "Alliance", (int)ExpansionKind.MoP),
         [26] = new(26, "Pandaren",    "Pandaren",    0, "Horde",    (int)ExpansionKind.MoP),
-        [27] = new(27, "Nightborne",  "Nightborne",  0, "Horde",    (int)ExpansionKind.MoP500),
-        [28] = new(28, "Highmountain Tauren", "HighmountainTauren", 0, "Horde", (int)ExpansionKind.MoP500),
-        [29] = new(29, "Void Elf",    "VoidElf",     1, "Alliance", (int)ExpansionKind.MoP500),
-        [30] = new(30, "Lightforged Draenei", "LightforgedDraenei", 1, "Alliance", (int)ExpansionKind.MoP500),
-        [34] = new(34, "Dark Iron Dwarf",     "DarkIronDwarf", 1, "Alliance", (int)ExpansionKind.MoP500),
-        [36] = new(36, "Mag'har Orc", "MagharOrc",    0, "Horde",    (int)ExpansionKind.MoP500),
+        [27] = new(27, "Nightborne",  "Nightborne",  0, "Horde",    (int)ExpansionKind.Legion),
+        [28] = new(28, "Highmountain Tauren", "HighmountainTauren", 0, "Horde", (int)ExpansionKind.Legion),
+        [29] = new(29, "Void Elf",    "VoidElf",     1, "Alliance", (int)ExpansionKind.Legion),
+        [30] = new(30, "Lightforged Draenei", "LightforgedDraenei", 1, "Alliance", (int)ExpansionKind.Legion),
+        [34] = new(34, "Dark Iron Dwarf",     "DarkIronDwarf", 1, "Alliance", (int)ExpansionKind.Legion),
+        [36] = new(36, "Mag'har Orc", "MagharOrc",    0, "Horde",    (int)ExpansionKind.Legion),
     };
 
     public static int TeamId(int raceId) => Races.TryGetValue(raceId, out var r) ? r.TeamId : 2;
