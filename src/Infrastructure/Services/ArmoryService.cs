@@ -21,10 +21,10 @@ namespace EvdaNix.Api.Infrastructure.Services;
 public sealed class ArmoryService : IArmoryService
 {
     // Realm display names per expansion, cached for the lifetime of the process.
-    private static readonly System.Collections.Concurrent.ConcurrentDictionary<ExpansionKind, string> _realmNames = new();
+    private static readonly ConcurrentDictionary<ExpansionKind, string> _realmNames = new();
 
     // Spell id -> talent index, built once per expansion and then only read.
-    private static readonly System.Collections.Concurrent.ConcurrentDictionary<
+    private static readonly ConcurrentDictionary<
         ExpansionKind, IReadOnlyDictionary<int, TalentBySpell>> _talentIndex = new();
     private static readonly IReadOnlyDictionary<int, TalentBySpell> NoTalents = new Dictionary<int, TalentBySpell>();
 
@@ -375,7 +375,7 @@ public sealed class ArmoryService : IArmoryService
         var set = await _chars.GetTalentsAsync(c.Expansion, c.Guid, ct: ct).ConfigureAwait(false);
         var glyphRows = s.HasCharacterGlyphs
             ? await _chars.GetGlyphsAsync(c.Expansion, c.Guid, ct: ct).ConfigureAwait(false)
-            : (IReadOnlyList<CharacterGlyphEntry>)Array.Empty<CharacterGlyphEntry>();
+            : Array.Empty<CharacterGlyphEntry>();
         var pvp = s.HasPvpTalents
             ? await _chars.GetPvpTalentsAsync(c.Expansion, c.Guid, ct).ConfigureAwait(false)
             : Array.Empty<CharacterTalentEntry>();
@@ -721,7 +721,7 @@ public sealed class ArmoryService : IArmoryService
         var teams = s.HasArenaTeams
             ? await _chars.GetArenaTeamsForCharacterAsync(c.Expansion, c.Guid, ct).ConfigureAwait(false)
             : Array.Empty<ArenaTeamRecord>();
-        var trees = s.HasPvpTalents
+        var pvpTalents = s.HasPvpTalents
             ? await _chars.GetPvpTalentsAsync(c.Expansion, c.Guid, ct).ConfigureAwait(false)
             : Array.Empty<CharacterTalentEntry>();
 
@@ -749,7 +749,7 @@ public sealed class ArmoryService : IArmoryService
             PrestigeLevel = honor?.PrestigeLevel,
             HonorAtLevel = honor?.CurrentHonorAtLevel,
             ArenaTeams = mapped,
-            PvpTalents = MapPvpTalents(trees, ProviderOrNull(c.Expansion)),
+            PvpTalents = MapPvpTalents(pvpTalents, ProviderOrNull(c.Expansion)),
         };
     }
 
@@ -994,14 +994,14 @@ public sealed class ArmoryService : IArmoryService
         var roster = new List<ArmoryGuildMemberDto>(members.Count);
         var classes = new Dictionary<int, int>();
         int levelSum = 0, online = 0, achievements = 0;
-        int faction = 0;
+        int factionRaceId = 0;
         foreach (var m in members)
         {
             classes[m.ClassId] = classes.GetValueOrDefault(m.ClassId) + 1;
             levelSum += m.Level;
             achievements += m.AchievementPoints;
             if (m.Online) online++;
-            if (faction == 0 || m.Guid == g.LeaderGuid) faction = m.RaceId;
+            if (factionRaceId == 0 || m.Guid == g.LeaderGuid) factionRaceId = m.RaceId;
             roster.Add(new ArmoryGuildMemberDto
             {
                 Guid = m.Guid,
@@ -1049,7 +1049,7 @@ public sealed class ArmoryService : IArmoryService
                 BackgroundColor = g.BackgroundColor,
             },
             CreatedAt = g.CreatedAt,
-            Faction = faction > 0 ? WowStaticReference.FactionName(faction) : string.Empty,
+            Faction = factionRaceId > 0 ? WowStaticReference.FactionName(factionRaceId) : string.Empty,
             Ranks = ranks.Select(r => new ArmoryGuildRankDto
             {
                 RankId = r.RankId,
@@ -1374,7 +1374,7 @@ public sealed class ArmoryService : IArmoryService
             RangedAttackPower = st.RangedAttackPower,
             SpellPower = st.SpellPower,
             // Null where the stats table has no resilience column.
-            Resilience = s.StatsHasResilience ? st.Resilience : (int?)null,
+            Resilience = s.StatsHasResilience ? st.Resilience : null,
         };
     }
 

@@ -507,8 +507,8 @@ public sealed class RankingService : IRankingService
   /// </summary>
   private static string FormatMoney(long copper)
   {
-    var gold = ArmoryMoneyDto.FromCopper(copper);
-    return $"{gold.Gold.ToString("N0", CultureInfo.InvariantCulture)}g {gold.Silver}s {gold.Copper}c";
+    var money = ArmoryMoneyDto.FromCopper(copper);
+    return $"{money.Gold.ToString("N0", CultureInfo.InvariantCulture)}g {money.Silver}s {money.Copper}c";
   }
 
   /// <summary>

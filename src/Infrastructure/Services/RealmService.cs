@@ -326,7 +326,7 @@ public sealed class RealmService : IRealmService
         4 => "Normal",
         6 => "RP",
         8 => "RP-PvP",
-        _ => $"Normal",
+        _ => "Normal",
     };
 
     private async Task<RealmStatusDto> ProbeAsync(

@@ -501,10 +501,10 @@ public sealed class ShopService : IShopService
         if (tier >= 3 && explicitClass == 0)
         {
             // The random bag and reagent only ride with a top-tier pack resolved for the character's own class.
-            var eInt = (int)expansion;
-            var bag = await _shop.GetRandomBoostExtraAsync(eInt, 1, ct);
+            var expansionId = (int)expansion;
+            var bag = await _shop.GetRandomBoostExtraAsync(expansionId, 1, ct);
             if (bag is not null) attachments.Add(new MailAttachment(bag.ItemEntry, 1));
-            var reagent = await _shop.GetRandomBoostExtraAsync(eInt, 2, ct);
+            var reagent = await _shop.GetRandomBoostExtraAsync(expansionId, 2, ct);
             if (reagent is not null) attachments.Add(new MailAttachment(reagent.ItemEntry, 1));
         }
 
@@ -666,8 +666,8 @@ public sealed class ShopService : IShopService
     {
         if (_commands.IsEnabled(expansion))
         {
-            var item = await _commands.SendItemsAsync(expansion, character.Name, subject, body, items, ct);
-            return item.IsSuccess ? Result.Ok(items.Count) : Result.Fail<int>(item.Code, item.Error);
+            var sent = await _commands.SendItemsAsync(expansion, character.Name, subject, body, items, ct);
+            return sent.IsSuccess ? Result.Ok(items.Count) : Result.Fail<int>(sent.Code, sent.Error);
         }
         return await _mail.SendItemsAsync(expansion, character.Guid, subject, body, items, ct);
     }
@@ -870,7 +870,7 @@ public sealed class ShopService : IShopService
             Expansion = expansions.TryGetValue(row.RealmId, out var kind) ? kind : null,
             ProductId = row.ProductId, ProductName = row.ProductName, ItemEntry = row.ItemEntry,
             Quantity = row.Count, Charged = row.Token, CharacterGuid = (long)row.CharacterGuid,
-            Status = ShopService.StatusName(row.Status), PurchasedAt = row.PurchasedAt,
+            Status = StatusName(row.Status), PurchasedAt = row.PurchasedAt,
         }).ToList();
 
         return Result.Ok(new PagedResult<ShopHistoryEntryDto>

@@ -71,21 +71,21 @@ public sealed class SystemHealthService : ISystemHealthService
 
         foreach (var kind in ExpansionSchema.Ordered)
         {
-            var enabled = opts.Expansions.TryGetValue(kind, out var meta) ? meta : null;
+            opts.Expansions.TryGetValue(kind, out var meta);
             var wired   = opts.Connections.TryGetValue(kind, out var strings);
 
             // An expansion is skipped only when it is neither enabled nor has connection strings;
             // wired but disabled ones are still probed and listed.
-            if (enabled?.Enabled != true && !wired) continue;
+            if (meta?.Enabled != true && !wired) continue;
 
-            var health = await ProbeExpansionAsync(kind, enabled?.Enabled == true, meta, strings, includeCounts, ct)
+            var health = await ProbeExpansionAsync(kind, meta?.Enabled == true, meta, strings, includeCounts, ct)
                 .ConfigureAwait(false);
 
             expansions.Add(health);
 
             // Disabled expansions contribute no problems, and StatusFrom also ignores them, so
             // they are informational only.
-            if (enabled?.Enabled != true) continue;
+            if (meta?.Enabled != true) continue;
 
             foreach (var db in health.Databases)
             {

@@ -44,7 +44,7 @@ namespace EvdaNix.Api.Infrastructure.Services
         {
             var dbc = ProviderOrNull(item.Expansion);
 
-            var dto = new TooltipDto
+            return new TooltipDto
             {
                 Entry = item.Entry,
                 Name = item.Name,
@@ -84,7 +84,6 @@ namespace EvdaNix.Api.Infrastructure.Services
                 BuyPriceCopper = item.BuyPrice,
                 FlavorText = item.Description
             };
-            return dto;
         }
 
         private IDbcProvider? ProviderOrNull(ExpansionKind expansion)
@@ -155,7 +154,7 @@ namespace EvdaNix.Api.Infrastructure.Services
             if (!item.CombatStatsAvailable || item.Delay <= 0 || item.DamageMax <= 0f)
                 return null;
 
-            var averageDamage = ((float)item.DamageMin + item.DamageMax) / 2f;
+            var averageDamage = (item.DamageMin + item.DamageMax) / 2f;
             var swingSeconds = item.Delay / 1000f;
             return MathF.Round(averageDamage / swingSeconds, 1);
         }
@@ -176,7 +175,7 @@ namespace EvdaNix.Api.Infrastructure.Services
         {
             if (!item.CombatStatsAvailable) return [];
             var values = new[] { item.HolyRes, item.FireRes, item.NatureRes, item.FrostRes, item.ShadowRes, item.ArcaneRes };
-            return values.Any(v => v != 0) ? values : (IReadOnlyList<int>)[];
+            return values.Any(v => v != 0) ? values : [];
         }
 
         private static IReadOnlyList<ArmorySocketDto> MapSockets(IDbcProvider? dbc, ItemTemplateRecord item, IReadOnlyList<int>? gemEnchantIds)

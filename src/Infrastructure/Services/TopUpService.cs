@@ -188,14 +188,14 @@ public sealed class TopUpService(
         }
 
         // Verification uses the authority and Rial amount stored on the order.
-        Result<PaymentVerification> checked_ = await _gateway.VerifyAsync(order.Authority, order.AmountRial, ct);
-        if (!checked_.IsSuccess)
+        Result<PaymentVerification> verification = await _gateway.VerifyAsync(order.Authority, order.AmountRial, ct);
+        if (!verification.IsSuccess)
         {
             // A gateway error leaves the order pending, so a later call can still verify it.
-            return Result.Fail<TopUpResultDto>(checked_.Code, checked_.Error);
+            return Result.Fail<TopUpResultDto>(verification.Code, verification.Error);
         }
 
-        PaymentVerification answer = checked_.Value;
+        PaymentVerification answer = verification.Value;
         if (!answer.Paid)
         {
             // A payment the gateway reports as NOK is cancelled; any other unpaid outcome failed.
