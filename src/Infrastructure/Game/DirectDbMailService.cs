@@ -46,13 +46,13 @@ public sealed class DirectDbMailService : IShopMailDelivery
     /// </summary>
     private static readonly SemaphoreSlim IdTurn = new(1, 1);
 
-    private readonly IExpansionConnectionFactory _conn;
+    private readonly IExpansionConnectionFactory _factory;
     private readonly EvdaNixOptions _options;
     private readonly ILogger<DirectDbMailService> _log;
 
-    public DirectDbMailService(IExpansionConnectionFactory conn, IOptions<EvdaNixOptions> options, ILogger<DirectDbMailService> log)
+    public DirectDbMailService(IExpansionConnectionFactory factory, IOptions<EvdaNixOptions> options, ILogger<DirectDbMailService> log)
     {
-        _conn = conn;
+        _factory = factory;
         // The options value is captured once here, and the Shop settings below are read from that
         // same object on every call.
         _options = options.Value;
@@ -94,7 +94,7 @@ public sealed class DirectDbMailService : IShopMailDelivery
         try
         {
             using var turn = await TakeIdTurnAsync(ct).ConfigureAwait(false);
-            await using var conn = await _conn.OpenAsync(ExpansionDatabase.Characters, expansion, ct).ConfigureAwait(false);
+            await using var conn = await _factory.OpenAsync(ExpansionDatabase.Characters, expansion, ct).ConfigureAwait(false);
             await using var tx = await conn.BeginTransactionAsync(ct).ConfigureAwait(false);
             var (now, expire) = MailTimes();
             // Both ids are read once inside the transaction and then advanced locally. Each
@@ -149,7 +149,7 @@ public sealed class DirectDbMailService : IShopMailDelivery
         try
         {
             using var turn = await TakeIdTurnAsync(ct).ConfigureAwait(false);
-            await using var conn = await _conn.OpenAsync(ExpansionDatabase.Characters, expansion, ct).ConfigureAwait(false);
+            await using var conn = await _factory.OpenAsync(ExpansionDatabase.Characters, expansion, ct).ConfigureAwait(false);
             await using var tx = await conn.BeginTransactionAsync(ct).ConfigureAwait(false);
             var (now, expire) = MailTimes();
             var mailId = await NextMailIdAsync(conn, tx, ct).ConfigureAwait(false);
@@ -209,7 +209,7 @@ public sealed class DirectDbMailService : IShopMailDelivery
     private Task<int> InsertMailAsync(MySqlConnection conn, MySqlTransaction tx, ExpansionKind expansion, long mailId, ulong receiver, string subject, string body, bool hasItems, long money, long now, long expire, CancellationToken ct)
     {
         // TBC keeps an itemTextId column set to 0; the later lines store the text in body.
-        var itemColumn = expansion == ExpansionKind.TBC ? "itemTextId" : "body";
+        var textColumn = expansion == ExpansionKind.TBC ? "itemTextId" : "body";
         // The message type, stationery and template columns are fixed literals shared by every
         // mail this service writes.
         const string values = "@Id,0,61,0,@Sender,@Receiver,@Subject";
@@ -217,7 +217,7 @@ public sealed class DirectDbMailService : IShopMailDelivery
         // For TBC the variable column is itemTextId and receives the literal 0, so the Body
         // argument is not bound. For the other lines, body receives @Body. The cod and checked
         // columns are always 0.
-        var sql = $"INSERT INTO `mail` (`id`,`messageType`,`stationery`,`mailTemplateId`,`sender`,`receiver`,`subject`,`{itemColumn}`,`has_items`,`expire_time`,`deliver_time`,`money`,`cod`,`checked`) VALUES ({values},{(itemColumn == "body" ? "@Body" : "0")},@HasItems,@Expire,@Deliver,@Money,0,0)";
+        var sql = $"INSERT INTO `mail` (`id`,`messageType`,`stationery`,`mailTemplateId`,`sender`,`receiver`,`subject`,`{textColumn}`,`has_items`,`expire_time`,`deliver_time`,`money`,`cod`,`checked`) VALUES ({values},{(textColumn == "body" ? "@Body" : "0")},@HasItems,@Expire,@Deliver,@Money,0,0)";
         return conn.ExecuteAsync(new CommandDefinition(sql, args, tx, cancellationToken: ct));
     }
 

@@ -267,10 +267,10 @@ public sealed class ZarinPalGateway : IPaymentGateway
             && root.TryGetProperty("errors", out var errors))
         {
             if (errors.ValueKind == JsonValueKind.Object
-                && errors.TryGetProperty("message", out var parsed)
-                && parsed.ValueKind == JsonValueKind.String)
+                && errors.TryGetProperty("message", out var errorMessage)
+                && errorMessage.ValueKind == JsonValueKind.String)
             {
-                message = parsed.GetString() ?? string.Empty;
+                message = errorMessage.GetString() ?? string.Empty;
             }
             else if (errors.ValueKind == JsonValueKind.Array)
             {

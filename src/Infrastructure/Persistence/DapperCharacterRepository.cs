@@ -978,11 +978,11 @@ public sealed class DapperCharacterRepository : ICharacterRepository
 
         // The completed column is added only where the table has it. The mapper's &&
         // short-circuits, so on other builds the key is never read and the value is false.
-        var cols = "SELECT `criteria` AS criteria, `counter` AS counter, `date` AS updated" +
+        var sql = "SELECT `criteria` AS criteria, `counter` AS counter, `date` AS updated" +
                    (s.AchievementProgressHasCompleted ? ", `completed` AS completed" : string.Empty) +
                    "\nFROM `character_achievement_progress`\nWHERE `guid` = @Guid;";
 
-        return ListAsync(expansion, cols, new { Guid = guid },
+        return ListAsync(expansion, sql, new { Guid = guid },
             r => new CharacterAchievementProgressEntry(
                 DbRow.Int(r, "criteria"), DbRow.Long(r, "counter"),
                 DbRow.Timestamp(r, "updated"),
@@ -1161,7 +1161,7 @@ public sealed class DapperCharacterRepository : ICharacterRepository
             "`iconname` AS iconname", "`ignore_mask` AS ignore_mask",
         };
         if (s.EquipmentSetHasSpecIndex) cols.Add("`AssignedSpecIndex` AS specindex");
-        for (var i = 0; i <= 18; i++)
+        for (var i = 0; i <= WowStaticReference.LastEquippedSlot; i++)
             cols.Add($"`item{i}` AS item{i}");
 
         var sql = "SELECT " + string.Join(", ", cols) +
@@ -1174,7 +1174,7 @@ public sealed class DapperCharacterRepository : ICharacterRepository
         {
             // Items always holds 19 values indexed by slot, each an item GUID.
             var items = new ulong[19];
-            for (var i = 0; i <= 18; i++) items[i] = DbRow.ULong(r, $"item{i}");
+            for (var i = 0; i <= WowStaticReference.LastEquippedSlot; i++) items[i] = DbRow.ULong(r, $"item{i}");
             return new CharacterEquipmentSet
             {
                 SetGuid = DbRow.ULong(r, "setguid"),

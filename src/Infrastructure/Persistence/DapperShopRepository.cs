@@ -34,16 +34,16 @@ public sealed class DapperShopRepository : IShopRepository
     /// using. No connection or transaction is shared between calls, so the separate purchase writes
     /// below run as independent statements on separate connections.
     /// </summary>
-    private readonly IExpansionConnectionFactory _conn;
+    private readonly IExpansionConnectionFactory _factory;
     /// <summary>
     /// Used only by the schema code, to report each added column and the failure that
     /// EnsureSchemaAsync catches.
     /// </summary>
     private readonly ILogger<DapperShopRepository> _log;
 
-    public DapperShopRepository(IExpansionConnectionFactory conn, ILogger<DapperShopRepository> log)
+    public DapperShopRepository(IExpansionConnectionFactory factory, ILogger<DapperShopRepository> log)
     {
-        _conn = conn;
+        _factory = factory;
         _log = log;
     }
 
@@ -94,7 +94,7 @@ public sealed class DapperShopRepository : IShopRepository
         // each DDL statement on its own.
         try
         {
-            await using var c = await _conn.OpenAuthAsync(ct);
+            await using var c = await _factory.OpenAuthAsync(ct);
 
             // The base tables must exist before the column checks below, because AddColumnAsync
             // issues ALTER TABLE against them. On a fresh database the CREATE statements already
@@ -514,7 +514,7 @@ public sealed class DapperShopRepository : IShopRepository
         // CategoryDescription, so it has to be a known column suffix.
         var loc = ShopLocales.Normalize(locale);
 
-        await using var conn = await _conn.OpenAuthAsync(ct);
+        await using var conn = await _factory.OpenAuthAsync(ct);
 
         var sql = $"""
             SELECT c.id      AS Id,
@@ -569,7 +569,7 @@ public sealed class DapperShopRepository : IShopRepository
         // query, which uses args too.
         var where = BuildProductFilter(query, loc, args);
 
-        await using var conn = await _conn.OpenAuthAsync(ct);
+        await using var conn = await _factory.OpenAuthAsync(ct);
 
         // These joins repeat ProductFrom so that the WHERE text, which refers to aliases p, c, cr
         // and pl, fits both queries; any change to ProductFrom must be made here as well. The pl
@@ -632,7 +632,7 @@ public sealed class DapperShopRepository : IShopRepository
     {
         var loc = ShopLocales.Normalize(locale);
 
-        await using var conn = await _conn.OpenAuthAsync(ct);
+        await using var conn = await _factory.OpenAuthAsync(ct);
 
         var sql = ProductSelect(loc) + """
 
@@ -821,7 +821,7 @@ public sealed class DapperShopRepository : IShopRepository
 
     public async Task<long> InsertHistoryAsync(ShopHistoryInsert entry, CancellationToken ct = default)
     {
-        await using var conn = await _conn.OpenAuthAsync(ct);
+        await using var conn = await _factory.OpenAuthAsync(ct);
 
         // Writes the purchase row and reads back its id in one command. LAST_INSERT_ID is kept per
         // connection, so it returns this insert's id even while other connections are inserting.
@@ -867,7 +867,7 @@ public sealed class DapperShopRepository : IShopRepository
     /// </summary>
     public async Task MarkHistoryDeliveredAsync(long id, CancellationToken ct = default)
     {
-        await using var conn = await _conn.OpenAuthAsync(ct);
+        await using var conn = await _factory.OpenAuthAsync(ct);
         const string update = "UPDATE store_history SET `status` = 1 WHERE id = @Id";
         await conn.ExecuteAsync(new CommandDefinition(update, new { Id = id }, cancellationToken: ct));
     }
@@ -878,7 +878,7 @@ public sealed class DapperShopRepository : IShopRepository
     /// </summary>
     public async Task MarkHistoryReturnedAsync(long id, CancellationToken ct = default)
     {
-        await using var conn = await _conn.OpenAuthAsync(ct);
+        await using var conn = await _factory.OpenAuthAsync(ct);
         const string update =
             "UPDATE store_history SET `status` = 2, dt_return = NOW() WHERE id = @Id";
         await conn.ExecuteAsync(new CommandDefinition(update, new { Id = id }, cancellationToken: ct));
@@ -891,7 +891,7 @@ public sealed class DapperShopRepository : IShopRepository
     /// </summary>
     public async Task InsertPurchaseHistoryAsync(ShopPurchaseAudit audit, CancellationToken ct = default)
     {
-        await using var conn = await _conn.OpenAuthAsync(ct);
+        await using var conn = await _factory.OpenAuthAsync(ct);
 
         const string insert = """
             INSERT INTO store_purchase_history
@@ -930,7 +930,7 @@ public sealed class DapperShopRepository : IShopRepository
             return;
         }
 
-        await using var conn = await _conn.OpenAuthAsync(ct);
+        await using var conn = await _factory.OpenAuthAsync(ct);
 
         // The first purchase inserts a row with ratings at 0; later purchases add to buy through
         // the unique (realm, product) key. Example: buying 5 and then 3 leaves buy at 8.
@@ -957,7 +957,7 @@ public sealed class DapperShopRepository : IShopRepository
     {
         var loc = ShopLocales.Normalize(locale);
 
-        await using var conn = await _conn.OpenAuthAsync(ct);
+        await using var conn = await _factory.OpenAuthAsync(ct);
 
         var total = await conn.ExecuteScalarAsync<long>(new CommandDefinition(
             "SELECT COUNT(*) FROM store_history WHERE account = @AccountId",
@@ -1029,7 +1029,7 @@ public sealed class DapperShopRepository : IShopRepository
     public async Task<IReadOnlyList<BoostPackItem>> GetBoostPackAsync(int expansion, int tier, int classId,
         CancellationToken ct = default)
     {
-        await using var conn = await _conn.OpenAuthAsync(ct);
+        await using var conn = await _factory.OpenAuthAsync(ct);
 
         const string sql = """
             SELECT `item` AS ItemEntry, `quantity` AS Quantity, `slot` AS Slot, `kind` AS Kind
@@ -1069,7 +1069,7 @@ public sealed class DapperShopRepository : IShopRepository
     public async Task<BoostPackItem?> GetRandomBoostExtraAsync(int expansion, int kind,
         CancellationToken ct = default)
     {
-        await using var conn = await _conn.OpenAuthAsync(ct);
+        await using var conn = await _factory.OpenAuthAsync(ct);
 
         const string sql = """
             SELECT `item` AS ItemEntry, `quantity` AS Quantity, `slot` AS Slot, `kind` AS Kind

@@ -21,11 +21,11 @@ public sealed class DapperWalletRepository : IWalletRepository
     /// </summary>
     private const long MaxBalance = 4_294_967_295L;
 
-    private readonly IExpansionConnectionFactory _conn;
+    private readonly IExpansionConnectionFactory _factory;
 
-    public DapperWalletRepository(IExpansionConnectionFactory conn)
+    public DapperWalletRepository(IExpansionConnectionFactory factory)
     {
-        _conn = conn;
+        _factory = factory;
     }
 
     // ------------------------------------------------------------ wallet reads
@@ -33,7 +33,7 @@ public sealed class DapperWalletRepository : IWalletRepository
     /// <inheritdoc />
     public async Task<WalletRecord?> GetWalletAsync(int accountId, CancellationToken ct = default)
     {
-        await using var auth = await _conn.OpenAuthAsync(ct);
+        await using var auth = await _factory.OpenAuthAsync(ct);
 
         const string sql = """
             SELECT a.id       AS AccountId,
@@ -71,7 +71,7 @@ public sealed class DapperWalletRepository : IWalletRepository
     /// <inheritdoc />
     public async Task<int?> GetBalanceAsync(int battlenetAccountId, CancellationToken ct = default)
     {
-        await using var auth = await _conn.OpenAuthAsync(ct);
+        await using var auth = await _factory.OpenAuthAsync(ct);
 
         var value = await auth.ExecuteScalarAsync(
             new CommandDefinition(
@@ -98,7 +98,7 @@ public sealed class DapperWalletRepository : IWalletRepository
             return null;
         }
 
-        await using var auth = await _conn.OpenAuthAsync(ct);
+        await using var auth = await _factory.OpenAuthAsync(ct);
         await using var tx = await auth.BeginTransactionAsync(ct);
 
         // The WHERE clause is the whole concurrency story: the UPDATE only
@@ -130,7 +130,7 @@ public sealed class DapperWalletRepository : IWalletRepository
             return null;
         }
 
-        await using var auth = await _conn.OpenAuthAsync(ct);
+        await using var auth = await _factory.OpenAuthAsync(ct);
         await using var tx = await auth.BeginTransactionAsync(ct);
 
         // Cap at the client-side ceiling in the same guarded UPDATE so a credit
@@ -143,7 +143,7 @@ public sealed class DapperWalletRepository : IWalletRepository
                AND balans + @Amount <= @Ceiling
             """;
 
-        const string sqlCount = """
+        const string donationSql = """
             UPDATE battlenet_accounts
                SET balans = balans + @Amount,
                    donate = donate + @Amount
@@ -153,7 +153,7 @@ public sealed class DapperWalletRepository : IWalletRepository
 
         var affected = await auth.ExecuteAsync(
             new CommandDefinition(
-                countAsDonation ? sqlCount : sql,
+                countAsDonation ? donationSql : sql,
                 new { Id = battlenetAccountId, Amount = amount, Ceiling = MaxBalance },
                 tx,
                 cancellationToken: ct));
@@ -176,7 +176,7 @@ public sealed class DapperWalletRepository : IWalletRepository
     /// <inheritdoc />
     public async Task<long> InsertTransactionAsync(WalletLedgerInsert entry, CancellationToken ct = default)
     {
-        await using var auth = await _conn.OpenAuthAsync(ct);
+        await using var auth = await _factory.OpenAuthAsync(ct);
 
         const string sql = """
             INSERT INTO wallet_transactions
@@ -188,7 +188,7 @@ public sealed class DapperWalletRepository : IWalletRepository
             SELECT LAST_INSERT_ID();
             """;
 
-        var id = await auth.ExecuteScalarAsync<long>(
+        return await auth.ExecuteScalarAsync<long>(
             new CommandDefinition(
                 sql,
                 new
@@ -204,8 +204,6 @@ public sealed class DapperWalletRepository : IWalletRepository
                     Note = Clip(entry.Note, 255),
                 },
                 cancellationToken: ct));
-
-        return id;
     }
 
     /// <inheritdoc />
@@ -214,7 +212,7 @@ public sealed class DapperWalletRepository : IWalletRepository
         PageRequest page,
         CancellationToken ct = default)
     {
-        await using var auth = await _conn.OpenAuthAsync(ct);
+        await using var auth = await _factory.OpenAuthAsync(ct);
 
         const string countSql = """
             SELECT COUNT(*) FROM wallet_transactions WHERE account = @AccountId
@@ -285,7 +283,7 @@ public sealed class DapperWalletRepository : IWalletRepository
     /// <inheritdoc />
     public async Task InsertOrderAsync(PaymentOrderInsert order, CancellationToken ct = default)
     {
-        await using var auth = await _conn.OpenAuthAsync(ct);
+        await using var auth = await _factory.OpenAuthAsync(ct);
 
         const string sql = """
             INSERT INTO payment_orders
@@ -324,7 +322,7 @@ public sealed class DapperWalletRepository : IWalletRepository
             return null;
         }
 
-        await using var auth = await _conn.OpenAuthAsync(ct);
+        await using var auth = await _factory.OpenAuthAsync(ct);
 
         const string sql = """
             SELECT id           AS Id,
@@ -380,7 +378,7 @@ public sealed class DapperWalletRepository : IWalletRepository
         string cardPan,
         CancellationToken ct = default)
     {
-        await using var auth = await _conn.OpenAuthAsync(ct);
+        await using var auth = await _factory.OpenAuthAsync(ct);
 
         // Guarded on status = 'pending' so a replayed verify/callback for an
         // order already settled (credited or failed) is a no-op. This is the

@@ -19,7 +19,7 @@ namespace EvdaNix.Api.Infrastructure.Services;
 
 public sealed class AccountService(
     IGameCommandService commands,
-    IExpansionConnectionFactory conn,
+    IExpansionConnectionFactory factory,
     ICharacterOwnershipValidator ownership,
     IOptions<EvdaNixOptions> options,
     ILogger<AccountService> log) : IAccountService
@@ -127,7 +127,7 @@ public sealed class AccountService(
 
         try
         {
-            await using var db = await conn.OpenAsync(ExpansionDatabase.Characters, expansion, ct).ConfigureAwait(false);
+            await using var db = await factory.OpenAsync(ExpansionDatabase.Characters, expansion, ct).ConfigureAwait(false);
             var changed = await db.ExecuteAsync(new CommandDefinition(sql, args, cancellationToken: ct)).ConfigureAwait(false);
             return changed > 0 ? null : Result.Fail<AccountOperationResultDto>(GameCommandCodes.Failed, "Nothing was changed in the characters database.");
         }

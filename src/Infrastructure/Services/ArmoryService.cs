@@ -34,7 +34,7 @@ public sealed class ArmoryService : IArmoryService
     private readonly ICharacterRepository _chars;
     private readonly IItemTemplateRepository _items;
     private readonly IRealmRepository _realms;
-    private readonly IExpansionConnectionFactory _conn;
+    private readonly IExpansionConnectionFactory _factory;
     private readonly IDbcProviderFactory _dbc;
     private readonly ITooltipService _tooltips;
 
@@ -45,14 +45,14 @@ public sealed class ArmoryService : IArmoryService
         ICharacterRepository chars,
         IItemTemplateRepository items,
         IRealmRepository realms,
-        IExpansionConnectionFactory conn,
+        IExpansionConnectionFactory factory,
         IDbcProviderFactory dbc,
         ITooltipService tooltips)
     {
         _chars = chars;
         _items = items;
         _realms = realms;
-        _conn = conn;
+        _factory = factory;
         _dbc = dbc;
         _tooltips = tooltips;
     }
@@ -1150,7 +1150,7 @@ public sealed class ArmoryService : IArmoryService
                 "NAME_INVALID", "A character name is 2 to 12 letters.");
 
         string typed = name.Trim();
-        var probes = _conn.EnabledExpansions.Select(async e =>
+        var probes = _factory.EnabledExpansions.Select(async e =>
             new
             {
                 Expansion = e,

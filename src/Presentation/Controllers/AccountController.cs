@@ -29,14 +29,14 @@ public sealed class AccountController : AuthenticatedControllerBase
     private readonly IAuthService _auth;
     private readonly IDashboardService _dashboard;
     private readonly IArmoryService _armory;
-    private readonly IExpansionConnectionFactory _conn;
+    private readonly IExpansionConnectionFactory _factory;
 
-    public AccountController(IAuthService auth, IDashboardService dashboard, IArmoryService armory, IExpansionConnectionFactory conn)
+    public AccountController(IAuthService auth, IDashboardService dashboard, IArmoryService armory, IExpansionConnectionFactory factory)
     {
         _auth = auth;
         _dashboard = dashboard;
         _armory = armory;
-        _conn = conn;
+        _factory = factory;
     }
 
     /// <summary>The account the token was issued to.</summary>
@@ -83,7 +83,7 @@ public sealed class AccountController : AuthenticatedControllerBase
         if (!ExpansionKindExtensions.TryParseSlug(expansion, out var kind))
             return Map(Result.Fail<IReadOnlyList<ArmoryCharacterBriefDto>>("EXPANSION_INVALID",
                 $"Unknown expansion '{expansion}'. Valid values: tbc, wotlk, cata, mop, legion."));
-        if (!_conn.EnabledExpansions.Contains(kind))
+        if (!_factory.EnabledExpansions.Contains(kind))
             return Map(Result.Fail<IReadOnlyList<ArmoryCharacterBriefDto>>("EXPANSION_DISABLED",
                 $"Expansion '{kind.ToUrlSlug()}' has no database configured on this server."));
 

@@ -23,12 +23,12 @@ namespace EvdaNix.Api.Presentation.Controllers
     public sealed class ArmoryController : ControllerBase
     {
         private readonly IArmoryService _armory;
-        private readonly IExpansionConnectionFactory _conn;
+        private readonly IExpansionConnectionFactory _factory;
 
-        public ArmoryController(IArmoryService armory, IExpansionConnectionFactory conn)
+        public ArmoryController(IArmoryService armory, IExpansionConnectionFactory factory)
         {
             _armory = armory;
-            _conn = conn;
+            _factory = factory;
         }
 
         // Route constraint intentionally omitted from the {expansion} pattern so an unknown segment yields our own
@@ -236,7 +236,7 @@ namespace EvdaNix.Api.Presentation.Controllers
                 return Result.Fail<ExpansionKind>("EXPANSION_INVALID",
                     $"Unknown expansion '{slug}'. Valid values: tbc, wotlk, cata, mop, legion.");
 
-            if (!_conn.EnabledExpansions.Contains(kind))
+            if (!_factory.EnabledExpansions.Contains(kind))
                 return Result.Fail<ExpansionKind>("EXPANSION_DISABLED",
                     $"Expansion '{kind.ToUrlSlug()}' has no database configured on this server.");
 
