@@ -38,19 +38,19 @@ namespace EvdaNix.Api.Presentation.Controllers
 
         /// <summary>Which armory aspects an enabled expansion supports.</summary>
         [HttpGet("{expansion}/capabilities")]
-        [ProducesResponseType(typeof(ApiResponse<ArmoryCapabilitiesDto>), 200)]
-        [ProducesResponseType(typeof(ApiResponse<ArmoryCapabilitiesDto>), 404)]
+        [ProducesResponseType(typeof(ApiResponse<ArmoryCapabilitiesDto>), StatusCodes.Status200OK)]
+        [ProducesResponseType(typeof(ApiResponse<ArmoryCapabilitiesDto>), StatusCodes.Status404NotFound)]
         public IActionResult Capabilities(string expansion)
         {
-            Result<ExpansionKind> e = ResolveExpansion(expansion);
-            if (!e.IsSuccess) return Map(Result.Fail<ArmoryCapabilitiesDto>(e.Code, e.Error));
-            return Map(Result.Ok(_armory.GetCapabilities(e.Value)));
+            Result<ExpansionKind> resolved = ResolveExpansion(expansion);
+            if (!resolved.IsSuccess) return Map(Result.Fail<ArmoryCapabilitiesDto>(resolved.Code, resolved.Error));
+            return Map(Result.Ok(_armory.GetCapabilities(resolved.Value)));
         }
 
         /// <summary>Find a character by name across every enabled expansion.</summary>
         [HttpGet("find/{name}")]
-        [ProducesResponseType(typeof(ApiResponse<System.Collections.Generic.IReadOnlyList<ArmoryCharacterBriefDto>>), 200)]
-        [ProducesResponseType(typeof(ApiResponse<System.Collections.Generic.IReadOnlyList<ArmoryCharacterBriefDto>>), 400)]
+        [ProducesResponseType(typeof(ApiResponse<IReadOnlyList<ArmoryCharacterBriefDto>>), StatusCodes.Status200OK)]
+        [ProducesResponseType(typeof(ApiResponse<IReadOnlyList<ArmoryCharacterBriefDto>>), StatusCodes.Status400BadRequest)]
         public async Task<IActionResult> Find(string name, CancellationToken ct) =>
             Map(await _armory.FindEverywhereAsync(name, ct));
 
@@ -58,86 +58,86 @@ namespace EvdaNix.Api.Presentation.Controllers
 
         /// <summary>Whole-profile aggregation.</summary>
         [HttpGet("{expansion}/character/{name}")]
-        [ProducesResponseType(typeof(ApiResponse<ArmoryProfileDto>), 200)]
-        [ProducesResponseType(typeof(ApiResponse<ArmoryProfileDto>), 404)]
+        [ProducesResponseType(typeof(ApiResponse<ArmoryProfileDto>), StatusCodes.Status200OK)]
+        [ProducesResponseType(typeof(ApiResponse<ArmoryProfileDto>), StatusCodes.Status404NotFound)]
         public Task<IActionResult> Profile(string expansion, string name, CancellationToken ct) =>
             RunAsync(expansion, k => _armory.GetProfileAsync(k, name, ct));
 
         /// <summary>Header card for a character.</summary>
         [HttpGet("{expansion}/character/{name}/summary")]
-        [ProducesResponseType(typeof(ApiResponse<ArmoryCharacterDto>), 200)]
-        [ProducesResponseType(typeof(ApiResponse<ArmoryCharacterDto>), 404)]
+        [ProducesResponseType(typeof(ApiResponse<ArmoryCharacterDto>), StatusCodes.Status200OK)]
+        [ProducesResponseType(typeof(ApiResponse<ArmoryCharacterDto>), StatusCodes.Status404NotFound)]
         public Task<IActionResult> Summary(string expansion, string name, CancellationToken ct) =>
             RunAsync(expansion, k => _armory.GetCharacterAsync(k, name, ct));
 
         /// <summary>Worn gear.</summary>
         [HttpGet("{expansion}/character/{name}/equipment")]
-        [ProducesResponseType(typeof(ApiResponse<ArmoryEquipmentDto>), 200)]
-        [ProducesResponseType(typeof(ApiResponse<ArmoryEquipmentDto>), 404)]
+        [ProducesResponseType(typeof(ApiResponse<ArmoryEquipmentDto>), StatusCodes.Status200OK)]
+        [ProducesResponseType(typeof(ApiResponse<ArmoryEquipmentDto>), StatusCodes.Status404NotFound)]
         public Task<IActionResult> Equipment(string expansion, string name, CancellationToken ct) =>
             RunAsync(expansion, k => _armory.GetEquipmentAsync(k, name, ct));
 
         /// <summary>Talent tree and per-spec loadouts.</summary>
         [HttpGet("{expansion}/character/{name}/talents")]
-        [ProducesResponseType(typeof(ApiResponse<ArmoryTalentsDto>), 200)]
-        [ProducesResponseType(typeof(ApiResponse<ArmoryTalentsDto>), 404)]
+        [ProducesResponseType(typeof(ApiResponse<ArmoryTalentsDto>), StatusCodes.Status200OK)]
+        [ProducesResponseType(typeof(ApiResponse<ArmoryTalentsDto>), StatusCodes.Status404NotFound)]
         public Task<IActionResult> Talents(string expansion, string name, CancellationToken ct) =>
             RunAsync(expansion, k => _armory.GetTalentsAsync(k, name, ct));
 
         /// <summary>Achievements plus component criteria; an expansion without them reports 501.</summary>
         [HttpGet("{expansion}/character/{name}/achievements")]
-        [ProducesResponseType(typeof(ApiResponse<ArmoryAchievementsDto>), 200)]
-        [ProducesResponseType(typeof(ApiResponse<ArmoryAchievementsDto>), 501)]
+        [ProducesResponseType(typeof(ApiResponse<ArmoryAchievementsDto>), StatusCodes.Status200OK)]
+        [ProducesResponseType(typeof(ApiResponse<ArmoryAchievementsDto>), StatusCodes.Status501NotImplemented)]
         public Task<IActionResult> Achievements(string expansion, string name, CancellationToken ct,
             [FromQuery] bool includeAll = false) =>
             RunAsync(expansion, k => _armory.GetAchievementsAsync(k, name, includeAll, ct));
 
         /// <summary>Reputation standings.</summary>
         [HttpGet("{expansion}/character/{name}/reputations")]
-        [ProducesResponseType(typeof(ApiResponse<System.Collections.Generic.IReadOnlyList<ArmoryReputationDto>>), 200)]
-        [ProducesResponseType(typeof(ApiResponse<System.Collections.Generic.IReadOnlyList<ArmoryReputationDto>>), 404)]
+        [ProducesResponseType(typeof(ApiResponse<IReadOnlyList<ArmoryReputationDto>>), StatusCodes.Status200OK)]
+        [ProducesResponseType(typeof(ApiResponse<IReadOnlyList<ArmoryReputationDto>>), StatusCodes.Status404NotFound)]
         public Task<IActionResult> Reputations(string expansion, string name, CancellationToken ct) =>
             RunAsync(expansion, k => _armory.GetReputationsAsync(k, name, ct));
 
         /// <summary>Skills.</summary>
         [HttpGet("{expansion}/character/{name}/skills")]
-        [ProducesResponseType(typeof(ApiResponse<System.Collections.Generic.IReadOnlyList<ArmorySkillDto>>), 200)]
-        [ProducesResponseType(typeof(ApiResponse<System.Collections.Generic.IReadOnlyList<ArmorySkillDto>>), 404)]
+        [ProducesResponseType(typeof(ApiResponse<IReadOnlyList<ArmorySkillDto>>), StatusCodes.Status200OK)]
+        [ProducesResponseType(typeof(ApiResponse<IReadOnlyList<ArmorySkillDto>>), StatusCodes.Status404NotFound)]
         public Task<IActionResult> Skills(string expansion, string name, CancellationToken ct) =>
             RunAsync(expansion, k => _armory.GetSkillsAsync(k, name, ct));
 
         /// <summary>Currencies.</summary>
         [HttpGet("{expansion}/character/{name}/currencies")]
-        [ProducesResponseType(typeof(ApiResponse<System.Collections.Generic.IReadOnlyList<ArmoryCurrencyDto>>), 200)]
-        [ProducesResponseType(typeof(ApiResponse<System.Collections.Generic.IReadOnlyList<ArmoryCurrencyDto>>), 501)]
+        [ProducesResponseType(typeof(ApiResponse<IReadOnlyList<ArmoryCurrencyDto>>), StatusCodes.Status200OK)]
+        [ProducesResponseType(typeof(ApiResponse<IReadOnlyList<ArmoryCurrencyDto>>), StatusCodes.Status501NotImplemented)]
         public Task<IActionResult> Currencies(string expansion, string name, CancellationToken ct) =>
             RunAsync(expansion, k => _armory.GetCurrenciesAsync(k, name, ct));
 
         /// <summary>PvP data for a character.</summary>
         [HttpGet("{expansion}/character/{name}/pvp")]
-        [ProducesResponseType(typeof(ApiResponse<ArmoryPvpDto>), 200)]
-        [ProducesResponseType(typeof(ApiResponse<ArmoryPvpDto>), 404)]
+        [ProducesResponseType(typeof(ApiResponse<ArmoryPvpDto>), StatusCodes.Status200OK)]
+        [ProducesResponseType(typeof(ApiResponse<ArmoryPvpDto>), StatusCodes.Status404NotFound)]
         public Task<IActionResult> Pvp(string expansion, string name, CancellationToken ct) =>
             RunAsync(expansion, k => _armory.GetPvpAsync(k, name, ct));
 
         /// <summary>Saved equipment sets.</summary>
         [HttpGet("{expansion}/character/{name}/equipment-sets")]
-        [ProducesResponseType(typeof(ApiResponse<System.Collections.Generic.IReadOnlyList<ArmoryEquipmentSetDto>>), 200)]
-        [ProducesResponseType(typeof(ApiResponse<System.Collections.Generic.IReadOnlyList<ArmoryEquipmentSetDto>>), 501)]
+        [ProducesResponseType(typeof(ApiResponse<IReadOnlyList<ArmoryEquipmentSetDto>>), StatusCodes.Status200OK)]
+        [ProducesResponseType(typeof(ApiResponse<IReadOnlyList<ArmoryEquipmentSetDto>>), StatusCodes.Status501NotImplemented)]
         public Task<IActionResult> EquipmentSets(string expansion, string name, CancellationToken ct) =>
             RunAsync(expansion, k => _armory.GetEquipmentSetsAsync(k, name, ct));
 
         /// <summary>Character-stored artifact progression.</summary>
         [HttpGet("{expansion}/character/{name}/artifacts")]
-        [ProducesResponseType(typeof(ApiResponse<System.Collections.Generic.IReadOnlyList<ArmoryArtifactDto>>), 200)]
-        [ProducesResponseType(typeof(ApiResponse<System.Collections.Generic.IReadOnlyList<ArmoryArtifactDto>>), 501)]
+        [ProducesResponseType(typeof(ApiResponse<IReadOnlyList<ArmoryArtifactDto>>), StatusCodes.Status200OK)]
+        [ProducesResponseType(typeof(ApiResponse<IReadOnlyList<ArmoryArtifactDto>>), StatusCodes.Status501NotImplemented)]
         public Task<IActionResult> Artifacts(string expansion, string name, CancellationToken ct) =>
             RunAsync(expansion, k => _armory.GetArtifactsAsync(k, name, ct));
 
         /// <summary>Character composition payload for rendering.</summary>
         [HttpGet("{expansion}/character/{name}/render")]
-        [ProducesResponseType(typeof(ApiResponse<ArmoryRenderDto>), 200)]
-        [ProducesResponseType(typeof(ApiResponse<ArmoryRenderDto>), 404)]
+        [ProducesResponseType(typeof(ApiResponse<ArmoryRenderDto>), StatusCodes.Status200OK)]
+        [ProducesResponseType(typeof(ApiResponse<ArmoryRenderDto>), StatusCodes.Status404NotFound)]
         public Task<IActionResult> Render(string expansion, string name, CancellationToken ct) =>
             RunAsync(expansion, k => _armory.GetRenderAsync(k, name, ct));
 
@@ -145,7 +145,7 @@ namespace EvdaNix.Api.Presentation.Controllers
 
         /// <summary>Paginated character search.</summary>
         [HttpGet("{expansion}/characters")]
-        [ProducesResponseType(typeof(ApiResponse<PagedResult<ArmoryCharacterBriefDto>>), 200)]
+        [ProducesResponseType(typeof(ApiResponse<PagedResult<ArmoryCharacterBriefDto>>), StatusCodes.Status200OK)]
         public Task<IActionResult> SearchCharacters(
             string expansion,
             CancellationToken ct,
@@ -182,21 +182,21 @@ namespace EvdaNix.Api.Presentation.Controllers
 
         /// <summary>Guild by name.</summary>
         [HttpGet("{expansion}/guild/{name}")]
-        [ProducesResponseType(typeof(ApiResponse<ArmoryGuildDto>), 200)]
-        [ProducesResponseType(typeof(ApiResponse<ArmoryGuildDto>), 404)]
+        [ProducesResponseType(typeof(ApiResponse<ArmoryGuildDto>), StatusCodes.Status200OK)]
+        [ProducesResponseType(typeof(ApiResponse<ArmoryGuildDto>), StatusCodes.Status404NotFound)]
         public Task<IActionResult> Guild(string expansion, string name, CancellationToken ct) =>
             RunAsync(expansion, k => _armory.GetGuildAsync(k, name, ct));
 
         /// <summary>Guild by guild id.</summary>
         [HttpGet("{expansion}/guild/id/{guildId:int}")]
-        [ProducesResponseType(typeof(ApiResponse<ArmoryGuildDto>), 200)]
-        [ProducesResponseType(typeof(ApiResponse<ArmoryGuildDto>), 404)]
+        [ProducesResponseType(typeof(ApiResponse<ArmoryGuildDto>), StatusCodes.Status200OK)]
+        [ProducesResponseType(typeof(ApiResponse<ArmoryGuildDto>), StatusCodes.Status404NotFound)]
         public Task<IActionResult> GuildById(string expansion, int guildId, CancellationToken ct) =>
             RunAsync(expansion, k => _armory.GetGuildByIdAsync(k, guildId, ct));
 
         /// <summary>Paginated guild list.</summary>
         [HttpGet("{expansion}/guilds")]
-        [ProducesResponseType(typeof(ApiResponse<PagedResult<ArmoryGuildBriefListDto>>), 200)]
+        [ProducesResponseType(typeof(ApiResponse<PagedResult<ArmoryGuildBriefListDto>>), StatusCodes.Status200OK)]
         public Task<IActionResult> SearchGuilds(
             string expansion,
             CancellationToken ct,
@@ -210,9 +210,9 @@ namespace EvdaNix.Api.Presentation.Controllers
 
         /// <summary>Paginated arena ladder by bracket.</summary>
         [HttpGet("{expansion}/arena/{bracket:int}")]
-        [ProducesResponseType(typeof(ApiResponse<PagedResult<ArmoryArenaTeamDto>>), 200)]
-        [ProducesResponseType(typeof(ApiResponse<PagedResult<ArmoryArenaTeamDto>>), 400)]
-        [ProducesResponseType(typeof(ApiResponse<PagedResult<ArmoryArenaTeamDto>>), 501)]
+        [ProducesResponseType(typeof(ApiResponse<PagedResult<ArmoryArenaTeamDto>>), StatusCodes.Status200OK)]
+        [ProducesResponseType(typeof(ApiResponse<PagedResult<ArmoryArenaTeamDto>>), StatusCodes.Status400BadRequest)]
+        [ProducesResponseType(typeof(ApiResponse<PagedResult<ArmoryArenaTeamDto>>), StatusCodes.Status501NotImplemented)]
         public Task<IActionResult> ArenaLadder(string expansion, int bracket, CancellationToken ct,
             [FromQuery] int page = 1, [FromQuery] int pageSize = 25)
         {
@@ -222,9 +222,9 @@ namespace EvdaNix.Api.Presentation.Controllers
 
         /// <summary>Arena team roster by team id.</summary>
         [HttpGet("{expansion}/arena/team/{teamId:int}")]
-        [ProducesResponseType(typeof(ApiResponse<IReadOnlyList<ArmoryArenaMemberDto>>), 200)]
-        [ProducesResponseType(typeof(ApiResponse<IReadOnlyList<ArmoryArenaMemberDto>>), 404)]
-        [ProducesResponseType(typeof(ApiResponse<IReadOnlyList<ArmoryArenaMemberDto>>), 501)]
+        [ProducesResponseType(typeof(ApiResponse<IReadOnlyList<ArmoryArenaMemberDto>>), StatusCodes.Status200OK)]
+        [ProducesResponseType(typeof(ApiResponse<IReadOnlyList<ArmoryArenaMemberDto>>), StatusCodes.Status404NotFound)]
+        [ProducesResponseType(typeof(ApiResponse<IReadOnlyList<ArmoryArenaMemberDto>>), StatusCodes.Status501NotImplemented)]
         public Task<IActionResult> ArenaTeam(string expansion, int teamId, CancellationToken ct) =>
             RunAsync(expansion, k => _armory.GetArenaTeamAsync(k, teamId, ct));
 

@@ -22,7 +22,7 @@ public sealed class ApiExceptionFilter : IExceptionFilter
         ArgumentNullException.ThrowIfNull(ctx);
         _logger.LogError(ctx.Exception, "Unhandled exception in {Path}", ctx.HttpContext.Request.Path);
 
-        var body = ApiResponse<object>.Fail(500, "INTERNAL_ERROR", "An unexpected error occurred.");
+        var body = ApiResponse<object>.Fail(StatusCodes.Status500InternalServerError, "INTERNAL_ERROR", "An unexpected error occurred.");
 
         ctx.Result = new ObjectResult(body) { StatusCode = StatusCodes.Status500InternalServerError };
         // Marking the exception handled stops it from propagating, so the ObjectResult is what

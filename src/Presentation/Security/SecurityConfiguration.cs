@@ -7,6 +7,7 @@
  * rejection handler, which writes a 429 reply with a Retry-After value.
  */
 using System.Globalization;
+using System.Security.Claims;
 using System.Threading.RateLimiting;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
@@ -133,7 +134,7 @@ public static class SecurityConfiguration
                 context.HttpContext.Response.StatusCode = StatusCodes.Status429TooManyRequests;
                 context.HttpContext.Response.Headers.RetryAfter = retryAfterSeconds.ToString(CultureInfo.InvariantCulture);
 
-                var body = ApiResponse<object>.Fail(429, "RATE_LIMITED",
+                var body = ApiResponse<object>.Fail(StatusCodes.Status429TooManyRequests, "RATE_LIMITED",
                     $"Too many requests. Try again in {retryAfterSeconds} second(s).");
                 await context.HttpContext.Response.WriteAsJsonAsync(body, ct).ConfigureAwait(false);
             };
@@ -147,7 +148,7 @@ public static class SecurityConfiguration
     /// </summary>
     private static string PartitionKey(HttpContext ctx)
     {
-        var account = ctx.User.FindFirst("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/nameidentifier")?.Value
+        var account = ctx.User.FindFirst(ClaimTypes.NameIdentifier)?.Value
                      ?? ctx.User.FindFirst("sub")?.Value;
         if (!string.IsNullOrWhiteSpace(account)) return $"acct:{account}";
 
